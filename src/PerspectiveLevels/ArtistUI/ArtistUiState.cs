@@ -1,0 +1,23 @@
+using Solnorel.Features;
+using UnityEngine;
+
+namespace Solnorel.PerspectiveLevels.ArtistUI
+{
+    public enum PortraitMood { Neutral, Smile, Sad, Pucker }
+
+    /// <summary>
+    /// Commands issued by the HUD buttons to the game flow.
+    /// </summary>
+    public enum HudCommand
+    {
+        Undo,
+        Hint,
+        Restart,
+        Next,
+        Pause,
+        Resume,
+        CloseResult,
+        Settings,
+        MainMenu
+    }
+}
