@@ -15,27 +15,6 @@ namespace Solnorel
 
     public enum FloaterTone { Gas, Cool }
 
-    /// <summary>Что случилось на одном шаге.</summary>
-    [System.Flags]
-    public enum StepEvents
-    {
-        None = 0,
-        Step = 1,           // сделан обычный шаг
-        Splash = 2,         // вступил в лужу
-        Lamp = 4,           // зажёг обычный фонарь
-        Grand = 8,          // зажёг большой фонарь
-        Vent = 16,
-        BridgeRaised = 32,
-        OnBridge = 64,
-        Brazier = 128,
-        Key = 256,          // взял ключ
-        StormFailed = 512,
-        Gate = 1024,
-        Storm = 2048        // зажёг грозовой фонарь
-    }
-
-    public enum WaterStyle { Lake, River }
-
     /// <summary>Что произошло на одном ходе.</summary>
     public struct StepInfo
     {

@@ -146,7 +146,7 @@ namespace Solnorel
 
         public void PlayArrival(StepEvents ev, int node = -1)
         {
-            PlayFootstep((ev & StepEvents.Splash) != 0, 0.8f);
+            PlayFootstep((ev & StepEvents.Puddle) != 0, 0.8f);
             // Из бури, большого фонаря и фонаря звучит только самое важное.
             if ((ev & StepEvents.Storm) != 0) Play(storm);
             else if ((ev & StepEvents.Grand) != 0) Play(grand);

@@ -115,7 +115,7 @@ namespace Solnorel.Features
         void OnFloater(int node, string text, FloaterTone tone)
         {
             StartCoroutine(Float(node, text,
-                tone == FloaterTone.Gain
+                tone == FloaterTone.Gas
                     ? UiKit.Gain
                     : new Color(0.70f, 0.90f, 1f), 0.32f, 34f));
         }

@@ -26,7 +26,7 @@ namespace Solnorel.Features
         public static float Volume(AudioChannel channel) => channel == AudioChannel.Music ? Music : Sfx;
 
         // Всё, что влезает в экран игрока, минус заведомо мелкие режимы.
-        public static readonly (FullScreenMode mode, string label)[] DisplayModes = {
+        public static readonly (FullScreenMode Mode, string Label)[] DisplayModes = {
             (FullScreenMode.Windowed, "Окно"),
             (FullScreenMode.ExclusiveFullScreen, "Полный экран"),
             (FullScreenMode.FullScreenWindow, "Окно без рамки")

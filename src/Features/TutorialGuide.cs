@@ -55,7 +55,7 @@ namespace Solnorel.Features
             // Lamp and Grand both count as the first lit lamp. lampSeen keeps LampLit to one
             // firing per guide instance.
             if ((step.events & (StepEvents.Lamp | StepEvents.Grand)) != 0 && !lampSeen) { lampSeen = true; Fire(TutorialTrigger.LampLit); }
-            if ((step.events & StepEvents.Splash) != 0) Fire(TutorialTrigger.Splash);
+            if ((step.events & StepEvents.Puddle) != 0) Fire(TutorialTrigger.Splash);
             if ((step.events & StepEvents.Vent) != 0) Fire(TutorialTrigger.Vent);
         }
         /// <summary>
@@ -126,7 +126,7 @@ namespace Solnorel.Features
             bubble.Say(current.text, queue.Count > 0);
             var portrait = hud.GetComponentInChildren<PerspectiveLevels.ArtistUI.PortraitExpression>(true);
             // Idle leaves the portrait's current expression as it is.
-            if (portrait && current.mood != PerspectiveLevels.ArtistUI.BlerdoMood.Idle) portrait.ShowExpression(current.mood);
+            if (portrait && current.mood != PerspectiveLevels.ArtistUI.PortraitMood.Idle) portrait.ShowExpression(current.mood);
         }
         private void OnDismissed()
         {

@@ -47,7 +47,7 @@ namespace Solnorel.PerspectiveLevels
         {
             if (!game || !board || board.nodes == null || game.State == null) { Hide(0); return; }
             var path = game.HoverPath;
-            if (path.Count == 0 || game.Walking || game.Status != GameController.Outcome.Playing)
+            if (path.Count == 0 || game.Walking || game.Status != GameStatus.Playing)
             {
                 Hide(0); builtFrom = -1; return;
             }

@@ -48,8 +48,8 @@ namespace Solnorel.UI
         protected override void OnRefresh()
         {
             // The card appears only in play, when the controller asks for it and the game is not
-            // idle.
-            var shouldShow = InPlay && controller.ResultVisible && controller.Status != GameStatus.Idle;
+            // playing.
+            var shouldShow = InPlay && controller.ResultVisible && controller.Status != GameStatus.Playing;
             // The fade starts only on a change of visibility, so refreshes while the card is shown
             // do not restart it.
             if (shouldShow != visible)

@@ -187,7 +187,7 @@ namespace Solnorel.PerspectiveLevels.ArtistUI {
             bool tutorial = game.Level.id != null && game.Level.id.StartsWith("tutorial");
             nightTitle.text = tutorial ? $"ОБУЧЕНИЕ {game.Level.number}  ·  {game.Level.title}" : $"НОЧЬ {game.Level.number}  ·  {game.Level.title}";
             lampCount.text = $"ФОНАРИ  {game.State.LitCount} / {game.Map.LampCount}";
-            fireCount.text = $"{game.State.flame}";
+            fireCount.text = game.Rules.Fire(game.State.flame);
             foreach (HudAction actionView in GetComponentsInChildren<HudAction>(true))
                 if (actionView.counter) {
                     if (actionView.command == HudCommand.Undo) actionView.counter.text = game.UndosLeft.ToString();
@@ -204,11 +204,11 @@ namespace Solnorel.PerspectiveLevels.ArtistUI {
             if (closeResult) closeResult.gameObject.SetActive(false);
             if (resultRestart) resultRestart.gameObject.SetActive(!won);
             if (resultNext) resultNext.gameObject.SetActive(won);
-            // A change of status, such as Won after Running or Running again after a restart,
+            // A change of status, such as Won after Playing or Playing again after a restart,
             // cancels an earlier dismissal so the new outcome is shown.
             if (game.Status != lastStatus) { dismissed = false; lastStatus = game.Status; }
             // The result panel shows for a finished board unless dismissed or covered by another menu.
-            bool resultOpen = game.Status != GameStatus.Running && !dismissed && !IsPaused && !sceneLeaving && !settingsActive;
+            bool resultOpen = game.Status != GameStatus.Playing && !dismissed && !IsPaused && !sceneLeaving && !settingsActive;
             if (resultOpen) {
                 // Do not allow "Return to menu" to be activated immediately from the retained
                 // Restart/Next selection when the result appears.

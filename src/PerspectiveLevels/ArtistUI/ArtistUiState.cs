@@ -3,8 +3,6 @@ using UnityEngine;
 
 namespace Solnorel.PerspectiveLevels.ArtistUI
 {
-    public enum PortraitMood { Neutral, Smile, Sad, Pucker }
-
     /// <summary>
     /// Commands issued by the HUD buttons to the game flow.
     /// </summary>

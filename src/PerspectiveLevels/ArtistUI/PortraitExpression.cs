@@ -4,7 +4,7 @@ using UnityEngine.UI;
 
 namespace Solnorel.PerspectiveLevels.ArtistUI
 {
-    public enum PortraitMood { Neutral, Smile, Sad, Pucker }
+    public enum PortraitMood { Idle, Neutral, Smile, Sad, Pucker }
 
     /// Runtime portrait choreography: automatic blinking, a reward smile,
     /// and a reward puckered lips. It preserves the current bust art and
@@ -154,7 +154,7 @@ namespace Solnorel.PerspectiveLevels.ArtistUI
                     != 0;
             if (rewarded) { ShowReward(); return; }
 
-            bool lost = (step.events & (StepEvents.Splash | StepEvents.StormFailed))
+            bool lost = (step.events & (StepEvents.Puddle | StepEvents.StormFailed))
                 != 0;
             if (lost) ShowLoss();
         }

@@ -182,7 +182,7 @@ namespace Solnorel.PerspectiveLevels.ArtistUI
                     bool sadOnSplash = false;
                     Action<StepInfo> splashObserver = (StepInfo step) =>
                     {
-                        if ((step.events & StepEvents.Splash) != 0)
+                        if ((step.events & StepEvents.Puddle) != 0)
                             sadOnSplash = image.Mood == PortraitMood.Sad;
                     };
                     game.Stepped += splashObserver;
@@ -227,7 +227,7 @@ namespace Solnorel.PerspectiveLevels.ArtistUI
                     }
                 };
                 game.Stepped += rewardObserver;
-                int[] path = Solver.SolveOptimal(game.Map, game.Rules,
+                List<int> path = Solver.SolveOptimal(game.Map, game.Rules,
                     game.Map.start, 0, 0, 0).path;
                 foreach (int next in path)
                 {

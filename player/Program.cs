@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+using Solnorel.Launcher;
+using UnityEngine.StandIn;
+
+namespace Solnorel.Player
+{
+    // The start: hands the build list and the scene builders to the stand-in's player.
+    public static class Program
+    {
+        // Scene builders by scene path: each creates what that scene holds.
+        public static readonly Dictionary<string, Action> Builders = new Dictionary<string, Action>
+        {
+            [MenuScenes.Menu] = MainMenuScene.Build,
+        };
+
+        public static int Main(string[] args) => UnityEngine.StandIn.Player.Run(MenuScenes.BuildScenes, Builders, args, Console.In);
+    }
+}
