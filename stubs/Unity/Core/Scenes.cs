@@ -56,7 +56,7 @@ namespace UnityEngine.SceneManagement
             var previous = active;
             if (mode == LoadSceneMode.Single)
             {
-                foreach (var g in World.objects.Where(g => g.scene.handle > 0 && g.transform.parent == null).ToList()) World.DestroyNow(g);
+                foreach (var g in World.objects.Where(g => g.scene.handle > 0 && g.transform.parent == null && (g.hideFlags & HideFlags.DontSave) != HideFlags.DontSave).ToList()) World.DestroyNow(g);
                 loaded.Clear();
             }
             var scene = new Scene { handle = nextHandle++, scenePath = path };
