@@ -12,7 +12,10 @@ namespace Solnorel.Player
         public static readonly Dictionary<string, Action> Builders = new Dictionary<string, Action>
         {
             [MenuScenes.Menu] = MainMenuScene.Build,
+            [PrototypeScene.Path] = PrototypeScene.Build,
         };
+
+        static Program() { foreach (var path in NightScene.Paths) Builders[path] = () => NightScene.Build(path); }
 
         public static int Main(string[] args) => UnityEngine.StandIn.Player.Run(MenuScenes.BuildScenes, Builders, args, Console.In);
     }
