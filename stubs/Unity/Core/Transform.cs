@@ -13,17 +13,42 @@ namespace UnityEngine
         [NonSerialized] internal Quaternion m_LocalRotation = Quaternion.identity;
         [NonSerialized] internal Vector3 m_LocalScale = Vector3.one;
 
-        public virtual Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
-        public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value; }
-        public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
+        public virtual Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; version++; } }
+        public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = value; version++; } }
+        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; version++; } }
 
         public Transform parent { get => parentRef; set => SetParent(value, true); }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => new List<Transform>(children).GetEnumerator();
 
-        public Matrix4x4 localToWorldMatrix => parentRef == null ? LocalMatrix : parentRef.localToWorldMatrix * LocalMatrix;
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+        // World matrices are kept until any transform changes; rect transforms, whose layout moves
+        // them without a setter, are computed afresh.
+        internal static int version;
+        [NonSerialized] int cachedVersion = -1;
+        [NonSerialized] bool inverseCached;
+        [NonSerialized] Matrix4x4 cachedToWorld, cachedToLocal;
+        bool Cacheable { get { for (var t = this; t != null; t = t.parentRef) if (t is RectTransform) return false; return true; } }
+        Matrix4x4 ToWorld => parentRef == null ? LocalMatrix : parentRef.localToWorldMatrix * LocalMatrix;
+        public Matrix4x4 localToWorldMatrix
+        {
+            get
+            {
+                if (!Cacheable) return ToWorld;
+                if (cachedVersion != version) { cachedToWorld = ToWorld; cachedVersion = version; inverseCached = false; }
+                return cachedToWorld;
+            }
+        }
+        public Matrix4x4 worldToLocalMatrix
+        {
+            get
+            {
+                var m = localToWorldMatrix;
+                if (!Cacheable) return m.inverse;
+                if (!inverseCached) { cachedToLocal = m.inverse; inverseCached = true; }
+                return cachedToLocal;
+            }
+        }
         Matrix4x4 LocalMatrix => Matrix4x4.TRS(localPosition, m_LocalRotation, m_LocalScale);
 
         public Vector3 position
@@ -34,7 +59,7 @@ namespace UnityEngine
         public Quaternion rotation
         {
             get => parentRef == null ? m_LocalRotation : parentRef.rotation * m_LocalRotation;
-            set => m_LocalRotation = parentRef == null ? value : Quaternion.Inverse(parentRef.rotation) * value;
+            set { m_LocalRotation = parentRef == null ? value : Quaternion.Inverse(parentRef.rotation) * value; version++; }
         }
         public Vector3 lossyScale => parentRef == null ? m_LocalScale : Vector3.Scale(parentRef.lossyScale, m_LocalScale);
         public Vector3 right => rotation * Vector3.right;
@@ -82,6 +107,7 @@ namespace UnityEngine
             bool was = gameObject.activeInHierarchy;
             parentRef?.children.Remove(this);
             parentRef = p;
+            version++;
             if (p != null)
             {
                 p.children.Add(this);
@@ -92,7 +118,7 @@ namespace UnityEngine
                 position = pos;
                 rotation = rot;
                 var ps = p == null ? Vector3.one : p.lossyScale;
-                m_LocalScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
+                localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
             }
             World.ActiveChanged(gameObject, was);
         }

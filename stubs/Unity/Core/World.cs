@@ -64,6 +64,7 @@ namespace UnityEngine
             foreach (var c in t.children) c.parentRef = t;
             if (old.parentRef != null) old.parentRef.children[old.parentRef.children.IndexOf(old)] = t;
             t.m_LocalPosition = old.m_LocalPosition; t.m_LocalRotation = old.m_LocalRotation; t.m_LocalScale = old.m_LocalScale;
+            Transform.version++;
             g.components[0] = t;
             old.destroyed = true;
             Added(t);
@@ -76,7 +77,9 @@ namespace UnityEngine
             if (Live(c.gameObject) && c.gameObject.activeInHierarchy) Activate(new[] { c });
         }
 
-        static int ExecOrder(Component c) => c.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+        static readonly Dictionary<Type, int> execOrders = new Dictionary<Type, int>();
+        static int ExecOrder(Component c) => execOrders.TryGetValue(c.GetType(), out var o) ? o
+            : execOrders[c.GetType()] = c.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
         internal static IEnumerable<Component> Ordered(IEnumerable<Component> cs) => cs.OrderBy(ExecOrder).ThenBy(c => c.order);
 
         static void Activate(IEnumerable<Component> cs)
