@@ -66,6 +66,8 @@ namespace Solnorel.Player
             var flow = board.gameObject.AddComponent<NightFlow>();
             flow.controller = game;
             flow.darkness = darkness;
+            // Escape leaves the prototype for the main menu.
+            board.gameObject.AddComponent<Launcher.ReturnToMainMenu>();
 
             Ui(game);
         }
