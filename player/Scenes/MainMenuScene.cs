@@ -2,6 +2,7 @@ using System.Linq;
 using Solnorel.Features;
 using Solnorel.Launcher;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Solnorel.Player
 {
@@ -26,37 +27,32 @@ namespace Solnorel.Player
             menu.newGameButton.onClick.AddListener(menu.NewGame);
             menu.quitButton.onClick.AddListener(menu.Quit);
             menu.statusText = SceneKit.Label(canvas.transform, "Status", "", 30, new Vector2(.5f, 0f), new Vector2(0, 90), new Vector2(1200, 60));
-            var rain = new GameObject("Rain").AddComponent<AudioSource>();
-            rain.transform.SetParent(canvas.transform, false);
-            rain.loop = true;
+            SceneKit.Add<AudioSource>(canvas.transform, "Rain").loop = true;
             using (UnityEngine.StandIn.Player.Assets()) menu.levelSelectionPrefab = LevelSelection();
         }
 
         static LevelSelectionView LevelSelection()
         {
             var canvas = UiKit.OverlayCanvas("Level Selection", 10);
-            var dim = canvas.gameObject.AddComponent<UnityEngine.UI.Image>();
+            var dim = canvas.gameObject.AddComponent<Image>();
             dim.color = new Color(0f, 0f, 0f, 0.6f);
             var view = canvas.gameObject.AddComponent<LevelSelectionView>();
             var paper = UiKit.Panel("Paper", canvas.transform, UiKit.Paper).rectTransform.Place(new Vector2(.5f, .5f), Vector2.zero, new Vector2(1500, 900));
-            view.campaign = SceneKit.Asset<Campaign>("Campaigns/Nights");
+            view.campaign = Resources.Load<Campaign>("Campaigns/Nights");
             view.levelScenes = MenuScenes.BuildScenes.Where(p => p.Contains("/PerspectiveLevels/")).ToArray();
-            view.levelButtons = new UnityEngine.UI.Button[8];
-            view.levelStatus = new UnityEngine.UI.Text[8];
+            view.levelButtons = new Button[8];
+            view.levelStatus = new Text[8];
             for (int i = 0; i < 8; i++)
             {
                 var at = new Vector2(-525 + i % 4 * 350, 170 - i / 4 * 230);
                 var level = view.campaign.Get(i);
-                view.levelButtons[i] = SceneKit.Button<UnityEngine.UI.Button>(paper, $"Night {i + 1}", $"{level.number}. {level.title}", new Vector2(.5f, .5f), at, new Vector2(320, 130));
-                view.levelStatus[i] = SceneKit.Label(paper, $"Night {i + 1} status", "", 26, new Vector2(.5f, .5f), at - new Vector2(0, 90), new Vector2(320, 40));
-                view.levelStatus[i].color = UiKit.Ink;
+                view.levelButtons[i] = SceneKit.Button<Button>(paper, $"Night {i + 1}", $"{level.number}. {level.title}", new Vector2(.5f, .5f), at, new Vector2(320, 130));
+                view.levelStatus[i] = SceneKit.Label(paper, $"Night {i + 1} status", "", 26, new Vector2(.5f, .5f), at - new Vector2(0, 90), new Vector2(320, 40), UiKit.Ink);
             }
-            view.tutorialButton = SceneKit.Button<UnityEngine.UI.Button>(paper, "Tutorial", "Обучение", new Vector2(.5f, 1f), new Vector2(-400, -90), new Vector2(360, 90));
-            view.tutorialStatus = SceneKit.Label(paper, "Tutorial status", "", 26, new Vector2(.5f, 1f), new Vector2(-400, -160), new Vector2(360, 40));
-            view.tutorialStatus.color = UiKit.Ink;
-            view.hint = SceneKit.Label(paper, "Hint", "", 28, new Vector2(.5f, 1f), new Vector2(200, -110), new Vector2(700, 130));
-            view.hint.color = UiKit.Ink;
-            view.backButton = SceneKit.Button<UnityEngine.UI.Button>(paper, "Back", "Назад", new Vector2(.5f, 0f), new Vector2(0, 80), new Vector2(320, 84));
+            view.tutorialButton = SceneKit.Button<Button>(paper, "Tutorial", "Обучение", new Vector2(.5f, 1f), new Vector2(-400, -90), new Vector2(360, 90));
+            view.tutorialStatus = SceneKit.Label(paper, "Tutorial status", "", 26, new Vector2(.5f, 1f), new Vector2(-400, -160), new Vector2(360, 40), UiKit.Ink);
+            view.hint = SceneKit.Label(paper, "Hint", "", 28, new Vector2(.5f, 1f), new Vector2(200, -110), new Vector2(700, 130), UiKit.Ink);
+            view.backButton = SceneKit.Button<Button>(paper, "Back", "Назад", new Vector2(.5f, 0f), new Vector2(0, 80), new Vector2(320, 84));
             return view;
         }
     }

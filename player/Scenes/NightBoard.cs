@@ -3,6 +3,7 @@ using System.Linq;
 using Solnorel.PerspectiveLevels;
 using Solnorel.PerspectiveLevels.ArtistUI;
 using UnityEngine;
+using static Solnorel.Player.SceneKit;
 
 namespace Solnorel.Player
 {
@@ -12,29 +13,10 @@ namespace Solnorel.Player
     {
         // Hex size: neighbours stand √3·1.65 ≈ 2.86 apart, the cell PerspectiveWater expects.
         const float Size = 1.65f;
-        static readonly Dictionary<string, Sprite> sprites = new Dictionary<string, Sprite>();
-        static readonly Dictionary<string, Material> materials = new Dictionary<string, Material>();
-
-        // A blank sprite of w×h units; standing ones have their pivot at the foot.
-        public static Sprite Blank(string name, float w, float h, bool standing = false)
-        {
-            if (sprites.TryGetValue(name, out var known)) return known;
-            var texture = new Texture2D((int)(w * 32), (int)(h * 32)) { name = name };
-            var sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(.5f, standing ? 0f : .5f), 32);
-            sprite.name = name;
-            return sprites[name] = sprite;
-        }
-
-        public static Material Blank(string name) =>
-            materials.TryGetValue(name, out var m) ? m : materials[name] = new Material(Shader.Find("Solnorel/" + name)) { name = name };
-
         public static SpriteRenderer Picture(Transform parent, string name, Sprite sprite, bool flat, float lift = 0f)
         {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent, false);
-            go.transform.localPosition = Vector3.up * lift;
-            if (flat) go.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
-            var renderer = go.AddComponent<SpriteRenderer>();
+            var renderer = Add<SpriteRenderer>(parent, name, lift);
+            if (flat) renderer.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
             renderer.sprite = sprite;
             return renderer;
         }
@@ -42,11 +24,9 @@ namespace Solnorel.Player
         // A painted figure standing on the ground, turned to the camera by PerspectiveStandee.
         public static PerspectiveStandee Standee(Transform parent, string name, Sprite sprite)
         {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent, false);
-            var standee = go.AddComponent<PerspectiveStandee>();
-            standee.artwork = Picture(go.transform, "Artwork (flat sprite)", sprite, false);
-            standee.castShadow = Picture(go.transform, "Shadow", sprite, true, .018f);
+            var standee = Add<PerspectiveStandee>(parent, name);
+            standee.artwork = Picture(standee.transform, "Artwork (flat sprite)", sprite, false);
+            standee.castShadow = Picture(standee.transform, "Shadow", sprite, true, .018f);
             return standee;
         }
 
@@ -59,8 +39,7 @@ namespace Solnorel.Player
         public static PerspectiveBoard Build(Transform parent, LevelData level, Camera camera)
         {
             var map = new HexMap(level.map, new GameRulesConfig());
-            var board = new GameObject("Board · " + level.title).AddComponent<PerspectiveBoard>();
-            board.transform.SetParent(parent, false);
+            var board = Add<PerspectiveBoard>(parent, "Board · " + level.title);
             board.level = level;
             Ground(board.transform);
             var anchors = new List<LampNodeOffset.Anchor>();
@@ -69,18 +48,16 @@ namespace Solnorel.Player
             offset.viewCamera = camera;
             offset.anchors = anchors.ToArray();
 
-            var streets = new GameObject("Streets").transform;
-            streets.SetParent(board.transform, false);
+            var streets = SceneKit.Node(board.transform, "Streets");
             var links = new List<(int a, int b)>();
             for (int i = 0; i < map.NodeCount; i++)
                 foreach (int j in map.adj[i].Where(j => j > i))
                 {
                     links.Add((i, j));
-                    var street = new GameObject($"Street {i}-{j}").AddComponent<PerspectiveStreet>();
-                    street.transform.SetParent(streets, false);
+                    var street = Add<PerspectiveStreet>(streets, $"Street {i}-{j}");
                     street.from = board.nodes[i].transform;
                     street.to = board.nodes[j].transform;
-                    street.GetComponent<MeshRenderer>().sharedMaterial = Blank("Street");
+                    street.GetComponent<MeshRenderer>().sharedMaterial = Shaded("Street");
                 }
             Water(board.transform, map, links);
             Decor(board, map);
@@ -90,8 +67,7 @@ namespace Solnorel.Player
         static PerspectiveNode Node(Transform parent, HexMap map, int index, List<LampNodeOffset.Anchor> anchors)
         {
             var cell = map.nodes[index];
-            var node = new GameObject("Node " + index).AddComponent<PerspectiveNode>();
-            node.transform.SetParent(parent, false);
+            var node = Add<PerspectiveNode>(parent, "Node " + index);
             node.transform.localPosition = At(cell.pos);
             node.index = index;
             node.hasCell = true;
@@ -145,11 +121,9 @@ namespace Solnorel.Player
             mesh.uv = new[] { Vector2.zero, Vector2.up, Vector2.one, Vector2.right };
             mesh.triangles = new[] { 0, 1, 2, 0, 2, 3 };
             mesh.RecalculateBounds();
-            var ground = new GameObject("Paper ground XZ", typeof(MeshFilter), typeof(MeshRenderer));
-            ground.transform.SetParent(board, false);
-            ground.transform.localPosition = Vector3.down * .03f;
-            ground.GetComponent<MeshFilter>().sharedMesh = mesh;
-            ground.GetComponent<MeshRenderer>().sharedMaterial = Blank("Paper ground");
+            var ground = Add<MeshFilter>(board, "Paper ground XZ", -.03f);
+            ground.sharedMesh = mesh;
+            ground.gameObject.AddComponent<MeshRenderer>().sharedMaterial = Shaded("Paper ground");
         }
 
         // Water under 'W' and bridge cells, its shore kept off the land squares and streets beside it.
@@ -162,37 +136,34 @@ namespace Solnorel.Player
             if (wet.Count == 0) return;
             bool Shore(int node) => map.nodes[node].kind != CellKind.Bridge
                 && HexMap.Dirs(map.nodes[node].pos.y).Any(d => map.Get(map.nodes[node].pos + d) is HexCell n && wet.Contains(n));
-            var water = new GameObject("Water").AddComponent<PerspectiveWater>();
-            water.transform.SetParent(board, false);
-            water.transform.localPosition = Vector3.down * .02f;
+            var water = Add<PerspectiveWater>(board, "Water", -.02f);
             water.cells = wet.Select(c => At(c.pos)).ToArray();
             water.land = Enumerable.Range(0, map.NodeCount).Where(Shore).Select(i => At(map.nodes[i].pos)).ToArray();
             water.landStreets = links.Where(l => map.nodes[l.a].kind != CellKind.Bridge && map.nodes[l.b].kind != CellKind.Bridge && (Shore(l.a) || Shore(l.b)))
                 .Select(l => { Vector3 a = At(map.nodes[l.a].pos), b = At(map.nodes[l.b].pos); return new Vector4(a.x, a.z, b.x, b.z); }).ToArray();
             water.cellRadius = Size * HexMap.Sqrt3;
-            water.GetComponent<MeshRenderer>().sharedMaterial = Blank("Water");
+            water.GetComponent<MeshRenderer>().sharedMaterial = Shaded("Water");
         }
 
         // Houses and trees stand on the building cells and the empty ones of the map, clear of
         // every street and lamp.
         static void Decor(PerspectiveBoard board, HexMap map)
         {
-            var decor = new GameObject(LevelPlayfield.DecorName).transform;
-            decor.SetParent(board.transform, false);
+            var decor = SceneKit.Node(board.transform, LevelPlayfield.DecorName);
             for (int r = 0; r < map.rows; r++)
                 for (int c = 0; c < map.cols; c++)
                 {
                     var cell = map.grid[c, r];
                     if (cell.kind != CellKind.Building && cell.kind != CellKind.Void) continue;
                     bool house = cell.kind == CellKind.Building && (c + r) % 3 != 0;
-                    string kind = house ? "house" : "tree";
-                    var standee = Standee(decor, $"{(house ? "House" : "Tree")} {c},{r}", Blank(kind + "_a", house ? 2.6f : 1.8f, house ? 3.2f : 3f, true));
+                    var looks = new[] { "_a", "_b" }.Select(v => Blank((house ? "house" : "tree") + v, house ? 2.6f : 1.8f, house ? 3.2f : 3f, true)).ToArray();
+                    var standee = Standee(decor, $"{(house ? "House" : "Tree")} {c},{r}", looks[0]);
                     standee.transform.localPosition = At(cell.pos);
                     var prop = standee.gameObject.AddComponent<LevelProp>();
                     prop.kind = house ? LevelProp.Kind.House : LevelProp.Kind.Tree;
                     prop.variation = (c * 7 + r * 3) % 5 / 2f - 1f;
                     var variants = standee.gameObject.AddComponent<StandeeVariants>();
-                    variants.variants = new[] { "_a", "_b" }.Select(v => Blank(kind + v, house ? 2.6f : 1.8f, house ? 3.2f : 3f, true)).ToArray();
+                    variants.variants = looks;
                     if (house) board.houseCount++; else board.treeCount++;
                 }
         }

@@ -20,13 +20,6 @@ namespace Solnorel.Player
             hud.controller = controller;
             hud.presentation = presentation;
             var font = SceneKit.Font;
-
-            Text Label(Transform parent, string name, string text, int size, Color color, TextAnchor align, Vector2 anchor, Vector2 pos, Vector2 box)
-            {
-                var label = UiKit.Label(name, parent, font, text, size, color, align);
-                label.rectTransform.Place(anchor, pos, box);
-                return label;
-            }
             Button Action(Transform parent, string name, string caption, HudCommand command, Vector2 anchor, Vector2 pos, Vector2 box, bool counted = false)
             {
                 var button = UiKit.MakeButton(name, parent, font, caption, 28, null);
@@ -53,9 +46,7 @@ namespace Solnorel.Player
             }
             RectTransform Sheet(string name, Vector2 size)
             {
-                var dim = UiKit.Panel(name, canvas.transform, new Color(0f, 0f, 0f, .55f));
-                dim.sprite = null;
-                dim.rectTransform.Stretch();
+                var dim = SceneKit.Fill(canvas.transform, name, new Color(0f, 0f, 0f, .55f), true);
                 var paper = UiKit.Panel("Paper", dim.transform, UiKit.Paper).rectTransform.Place(Centre, Vector2.zero, size);
                 UiKit.Border(paper.gameObject, new Color(.2f, .14f, .08f, .9f), 3f);
                 return paper;
@@ -81,22 +72,22 @@ namespace Solnorel.Player
             hud.pause = Action(hud.topRight, "Pause", "Пауза", HudCommand.Pause, TopRight, new Vector2(-20f, -16f), new Vector2(160f, 64f));
             hud.undoCount = hud.undo.GetComponent<HudAction>().counter;
             hud.hintCost = hud.hint.GetComponent<HudAction>().counter;
-            hud.nightTitle = Label(hud.topRight, "Night title", "", 34, UiKit.Gold, TextAnchor.MiddleRight, TopRight, new Vector2(-20f, -96f), new Vector2(740f, 48f));
-            hud.lampCount = Label(hud.topRight, "Lamps", "", 28, UiKit.Cream, TextAnchor.MiddleRight, TopRight, new Vector2(-20f, -146f), new Vector2(740f, 40f));
+            hud.nightTitle = SceneKit.Label(hud.topRight, "Night title", "", 34, TopRight, new Vector2(-20f, -96f), new Vector2(740f, 48f), UiKit.Gold, TextAnchor.MiddleRight);
+            hud.lampCount = SceneKit.Label(hud.topRight, "Lamps", "", 28, TopRight, new Vector2(-20f, -146f), new Vector2(740f, 40f), UiKit.Cream, TextAnchor.MiddleRight);
 
             // Bottom left, in the board's side margin: the lantern (body, then flame) and the fire left in it.
             var lantern = UiKit.Box("Lantern", canvas.transform).Place(Vector2.zero, new Vector2(14f, 14f), new Vector2(86f, 140f)).gameObject.AddComponent<LanternGlow>();
             Layer(lantern.transform, "Lantern body", "LanternBody").raycastTarget = true;
             lantern.flame = Layer(lantern.transform, "Flame", "LanternFlame");
             lantern.flame.rectTransform.Place(Centre, new Vector2(0f, 6f), new Vector2(40f, 60f));
-            lantern.effectTemplate = NightBoard.Blank("Lantern glow");
+            lantern.effectTemplate = SceneKit.Shaded("Lantern glow");
             hud.lantern = lantern;
-            hud.fireCount = Label(canvas.transform, "Fire", "", 34, UiKit.Gain, TextAnchor.MiddleCenter, Vector2.zero, new Vector2(6f, 156f), new Vector2(102f, 44f));
+            hud.fireCount = SceneKit.Label(canvas.transform, "Fire", "", 34, Vector2.zero, new Vector2(6f, 156f), new Vector2(102f, 44f), UiKit.Gain);
 
             // The result: title and detail, then Restart (loss) or Next (win) beside Main menu; undo and close stay hidden.
             var result = Sheet("Result panel", new Vector2(780f, 440f));
-            hud.resultTitle = Label(result, "Result title", "", 52, UiKit.Ink, TextAnchor.MiddleCenter, Top, new Vector2(0f, -36f), new Vector2(720f, 70f));
-            hud.resultDetail = Label(result, "Result detail", "", 30, UiKit.InkSoft, TextAnchor.MiddleCenter, Centre, new Vector2(0f, 20f), new Vector2(700f, 110f));
+            hud.resultTitle = SceneKit.Label(result, "Result title", "", 52, Top, new Vector2(0f, -36f), new Vector2(720f, 70f), UiKit.Ink);
+            hud.resultDetail = SceneKit.Label(result, "Result detail", "", 30, Centre, new Vector2(0f, 20f), new Vector2(700f, 110f), UiKit.InkSoft);
             hud.resultRestart = Action(result, "Result restart", "Начать заново", HudCommand.Restart, Bottom, new Vector2(-180f, 50f), new Vector2(320f, 72f));
             hud.resultNext = hud.next = Action(result, "Next", "Следующая ночь", HudCommand.Next, Bottom, new Vector2(-180f, 50f), new Vector2(320f, 72f));
             Action(result, "Result main menu", "Главное меню", HudCommand.MainMenu, Bottom, new Vector2(180f, 50f), new Vector2(320f, 72f));
@@ -105,7 +96,7 @@ namespace Solnorel.Player
             hud.resultPanel = result.parent.gameObject;
 
             var pause = Sheet("Pause panel", new Vector2(560f, 560f));
-            Label(pause, "Pause title", "ПАУЗА", 52, UiKit.Ink, TextAnchor.MiddleCenter, Top, new Vector2(0f, -36f), new Vector2(500f, 70f));
+            SceneKit.Label(pause, "Pause title", "ПАУЗА", 52, Top, new Vector2(0f, -36f), new Vector2(500f, 70f), UiKit.Ink);
             hud.resume = Action(pause, "Resume", "Продолжить", HudCommand.Resume, Centre, new Vector2(0f, 90f), new Vector2(380f, 72f));
             Action(pause, "Pause restart", "Начать заново", HudCommand.Restart, Centre, new Vector2(0f, 0f), new Vector2(380f, 72f));
             Action(pause, "Settings", "Настройки", HudCommand.Settings, Centre, new Vector2(0f, -90f), new Vector2(380f, 72f));
@@ -114,6 +105,6 @@ namespace Solnorel.Player
             return hud;
         }
 
-        static Sprite Sprite(string name) => NightBoard.Blank(name, 4f, 5f);
+        static Sprite Sprite(string name) => SceneKit.Blank(name, 4f, 5f);
     }
 }

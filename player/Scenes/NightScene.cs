@@ -19,19 +19,16 @@ namespace Solnorel.Player
         {
             int tutorial = Array.IndexOf(TutorialFlow.Scenes, path);
             int index = tutorial >= 0 ? tutorial : int.Parse(Path.GetFileNameWithoutExtension(path).Substring(5, 2)) - 1;
-            var campaign = SceneKit.Asset<Campaign>(tutorial >= 0 ? "Campaigns/Tutorial" : "Campaigns/Nights");
+            var campaign = Resources.Load<Campaign>(tutorial >= 0 ? "Campaigns/Tutorial" : "Campaigns/Nights");
             SceneKit.Events();
             var root = new GameObject("Level");
             var rig = root.AddComponent<LevelCameraSettings>();
             var camera = rig.worldCamera = SceneKit.MainCamera("Perspective Camera");
             camera.transform.SetParent(root.transform, false);
-            var controller = Child<GameController>(root, "Game");
+            var controller = SceneKit.Add<GameController>(root.transform, "Game");
             controller.campaign = campaign;
-            var sfx = Child<Sfx>(root, "Sfx");
-            sfx.controller = controller;
-            sfx.source = sfx.gameObject.AddComponent<AudioSource>();
-            sfx.ambient = Child<AudioSource>(sfx.gameObject, "Rain");
-            var view = Child<PerspectivePresentation>(root, "Presentation");
+            var sfx = SceneKit.Sounds(root.transform, controller);
+            var view = SceneKit.Add<PerspectivePresentation>(root.transform, "Presentation");
             view.controller = controller;
             view.worldCamera = camera;
             view.sounds = sfx;
@@ -47,25 +44,18 @@ namespace Solnorel.Player
             view.afterLastScene = TutorialFlow.FirstNight;
         }
 
-        static T Child<T>(GameObject parent, string name) where T : Component
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
-            return go.AddComponent<T>();
-        }
-
         // The lamplighter: a standee whose artwork carries the walking legs and the torch flame.
         static GameObject Lamplighter()
         {
-            var standee = NightBoard.Standee(null, "Lamplighter", NightBoard.Blank("lamplighter", .9f, 1.9f, true));
+            var standee = NightBoard.Standee(null, "Lamplighter", SceneKit.Blank("lamplighter", .9f, 1.9f, true));
             var art = standee.artwork;
             var legs = art.gameObject.AddComponent<WalkRig>();
             legs.body = art;
-            legs.frontLeg = NightBoard.Picture(art.transform, "Front leg", NightBoard.Blank("leg", .2f, .7f), false, .45f).transform;
-            legs.backLeg = NightBoard.Picture(art.transform, "Back leg", NightBoard.Blank("leg", .2f, .7f), false, .45f).transform;
+            legs.frontLeg = NightBoard.Picture(art.transform, "Front leg", SceneKit.Blank("leg", .2f, .7f), false, .45f).transform;
+            legs.backLeg = NightBoard.Picture(art.transform, "Back leg", SceneKit.Blank("leg", .2f, .7f), false, .45f).transform;
             legs.frontLeg.localPosition += Vector3.right * .12f;
             legs.backLeg.localPosition -= Vector3.right * .12f;
-            var flame = NightBoard.Picture(art.transform, "Flame", NightBoard.Blank("flame", .35f, .5f, true), false);
+            var flame = NightBoard.Picture(art.transform, "Flame", SceneKit.Blank("flame", .35f, .5f, true), false);
             flame.transform.localPosition = new Vector3(.42f, 1.72f, -.01f);
             flame.gameObject.AddComponent<FlameFX>();
             return standee.gameObject;
@@ -83,7 +73,7 @@ namespace Solnorel.Player
             fog.worldCamera = camera;
             fog.controller = controller;
             fog.settings = ScriptableObject.CreateInstance<OvalFogSettings>();
-            fog.fogMaterial = NightBoard.Blank("Oval fog");
+            fog.fogMaterial = SceneKit.Shaded("Oval fog");
             return fog;
         }
 

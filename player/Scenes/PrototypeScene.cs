@@ -28,7 +28,7 @@ namespace Solnorel.Player
             SceneKit.Events();
 
             var game = new GameObject("Game").AddComponent<GameController>();
-            game.campaign = SceneKit.Asset<Campaign>("Campaigns/Classic");
+            game.campaign = Resources.Load<Campaign>("Campaigns/Classic");
             game.texts = ScriptableObject.CreateInstance<GameTexts>();
             // Keys 1–9 choose a night, as in the editor; a locked one still refuses.
             game.unlockAll = true;
@@ -39,26 +39,19 @@ namespace Solnorel.Player
             darkness.controller = game;
             Backdrop(night.transform, "Backdrop", new Color(.09f, .08f, .1f), -20);
             darkness.shade = Backdrop(night.transform, "Night Shade", new Color(0f, 0f, .05f, .85f), 30);
-            darkness.shade.sharedMaterial = PrototypeTheme.Shaded("Darkness");
+            darkness.shade.sharedMaterial = SceneKit.Shaded("Darkness");
             darkness.blackout = Backdrop(night.transform, "Blackout", Color.black, 100);
-            var bats = new GameObject("Bats").AddComponent<AmbientFlyers>();
-            bats.transform.SetParent(night.transform, false);
-            bats.frames = new[] { PrototypeTheme.Blank("Bat Up", .6f, .3f), PrototypeTheme.Blank("Bat Down", .6f, .3f) };
+            var bats = SceneKit.Add<AmbientFlyers>(night.transform, "Bats");
+            bats.frames = new[] { SceneKit.Blank("Bat Up", .6f, .3f), SceneKit.Blank("Bat Down", .6f, .3f) };
             bats.targetCamera = cam;
-
-            var sfx = new GameObject("Sfx", typeof(AudioSource)).AddComponent<Sfx>();
-            sfx.controller = game;
-            sfx.source = sfx.GetComponent<AudioSource>();
-            sfx.ambient = new GameObject("Rain").AddComponent<AudioSource>();
-            sfx.ambient.transform.SetParent(sfx.transform, false);
+            var sfx = SceneKit.Sounds(null, game);
 
             var board = new GameObject("Board").AddComponent<BoardView>();
             board.controller = game;
             board.theme = game.theme;
             board.cameraRig = rig;
             board.sfx = sfx;
-            board.winEmbers = new GameObject("Win Embers").AddComponent<ParticleSystem>();
-            board.winEmbers.transform.SetParent(board.transform, false);
+            board.winEmbers = SceneKit.Add<ParticleSystem>(board.transform, "Win Embers");
             var input = board.gameObject.AddComponent<BoardInput>();
             input.controller = game;
             input.board = board;
@@ -74,12 +67,10 @@ namespace Solnorel.Player
 
         static SpriteRenderer Backdrop(Transform parent, string name, Color color, int order)
         {
-            var r = PrototypeTheme.Picture(parent, name, PrototypeTheme.Blank("Backdrop", 16f, 9f), color, 1f, order);
+            var r = PrototypeTheme.Picture(parent, name, SceneKit.Blank("Backdrop", 16f, 9f), color, 1f, order);
             r.gameObject.AddComponent<FitToCamera>();
             return r;
         }
-
-        // ---------------- the canvas ----------------
 
         static void Ui(GameController game)
         {
@@ -99,8 +90,8 @@ namespace Solnorel.Player
             var sound = Press(play, "Sound", "ЗВУК", TopRight, new Vector2(-30, -30), new Vector2(130, 56), null, out _);
             var toggle = sound.gameObject.AddComponent<SoundToggleView>();
             toggle.icon = Img(sound.transform, "Icon", UiKit.Gold, Left, new Vector2(8, 0), new Vector2(24, 24));
-            toggle.on = PrototypeTheme.Blank("Sound On");
-            toggle.off = PrototypeTheme.Blank("Sound Off");
+            toggle.on = SceneKit.Blank("Sound On");
+            toggle.off = SceneKit.Blank("Sound Off");
             sound.onClick.AddListener(toggle.Toggle);
             Result(play, game);
         }
@@ -123,7 +114,7 @@ namespace Solnorel.Player
             return image;
         }
 
-        // A button with ButtonJuice and a TMP caption (its first text) and, optionally, a second text.
+        // A button with ButtonJuice and a TMP caption.
         static Button Press(Transform parent, string name, string caption, Vector2 anchor, Vector2 pos, Vector2 box, UnityAction click, out TMP_Text label)
         {
             var image = Img(parent, name, UiKit.Night, anchor, pos, box, true);
@@ -144,8 +135,7 @@ namespace Solnorel.Player
 
         static JournalView Journal(Transform canvas, GameController game)
         {
-            var page = SceneKit.Fill(canvas, "Journal", UiKit.Paper);
-            page.raycastTarget = true;
+            var page = SceneKit.Fill(canvas, "Journal", UiKit.Paper, true);
             var view = page.gameObject.AddComponent<JournalView>();
             view.controller = game;
             var t = page.transform;
@@ -164,12 +154,11 @@ namespace Solnorel.Player
 
         static JournalSlotView Slot()
         {
-            var bg = UiKit.Panel("Night Slot", null, UiKit.PaperDark);
-            bg.rectTransform.Place(Top, Vector2.zero, new Vector2(760, 84));
+            var bg = Img(null, "Night Slot", UiKit.PaperDark, Top, Vector2.zero, new Vector2(760, 84), true);
             var slot = bg.gameObject.AddComponent<JournalSlotView>();
             slot.background = bg;
             slot.bgOpen = UiKit.Rounded;
-            slot.bgLocked = PrototypeTheme.Blank("Slot Locked");
+            slot.bgLocked = SceneKit.Blank("Slot Locked");
             slot.button = bg.gameObject.AddComponent<Button>();
             slot.button.targetGraphic = bg;
             bg.gameObject.AddComponent<ButtonJuice>();
@@ -179,8 +168,8 @@ namespace Solnorel.Player
             slot.title = Label(t, "Title", 30, Left, new Vector2(100, 14), new Vector2(380, 40), UiKit.Ink);
             slot.district = Label(t, "District", 22, Left, new Vector2(100, -20), new Vector2(380, 30), UiKit.InkSoft);
             slot.status = Label(t, "Status", 20, Right, new Vector2(-16, 14), new Vector2(260, 30), UiKit.InkSoft);
-            slot.starFull = PrototypeTheme.Blank("Star Full");
-            slot.starEmpty = PrototypeTheme.Blank("Star Empty");
+            slot.starFull = SceneKit.Blank("Star Full");
+            slot.starEmpty = SceneKit.Blank("Star Empty");
             for (int i = 0; i < 3; i++)
                 slot.stars[i] = Img(t, $"Star {i + 1}", UiKit.Gold, Right, new Vector2(-190 + i * 34, -20), new Vector2(28, 28));
             slot.lockIcon = Img(t, "Lock", UiKit.InkSoft, Right, new Vector2(-16, -20), new Vector2(28, 28)).gameObject;
@@ -236,8 +225,8 @@ namespace Solnorel.Player
             view.count = Label(panel, "Count", 44, Top, new Vector2(0, -50), new Vector2(230, 56));
             view.dotsRoot = Stack(panel, "Dots", TopLeft, new Vector2(20, -120), new Vector2(26, 0));
             using (UnityEngine.StandIn.Player.Assets()) view.dotPrefab = Img(null, "Lamp Dot", UiKit.Gold, TopLeft, Vector2.zero, new Vector2(16, 16));
-            view.dotOn = PrototypeTheme.Blank("Lamp Dot On");
-            view.dotOff = PrototypeTheme.Blank("Lamp Dot Off");
+            view.dotOn = SceneKit.Blank("Lamp Dot On");
+            view.dotOff = SceneKit.Blank("Lamp Dot Off");
             string[] names = { "Moves", "Optimum", "Spent" };
             var texts = new TMP_Text[6];
             for (int i = 0; i < 3; i++)
@@ -297,7 +286,7 @@ namespace Solnorel.Player
                 bg.gameObject.AddComponent<ButtonJuice>();
                 tab.dot = Img(bg.transform, "Dot", Color.white, Bottom, new Vector2(0, 4), new Vector2(8, 8));
                 tab.number = Label(bg.transform, "Number", 26, Mid, new Vector2(0, 4), new Vector2(50, 40));
-                (tab.bgNormal, tab.bgActive, tab.bgLocked) = (UiKit.Rounded, PrototypeTheme.Blank("Tab Active"), PrototypeTheme.Blank("Tab Locked"));
+                (tab.bgNormal, tab.bgActive, tab.bgLocked) = (UiKit.Rounded, SceneKit.Blank("Tab Active"), SceneKit.Blank("Tab Locked"));
                 view.tabPrefab = tab;
             }
         }
@@ -305,8 +294,7 @@ namespace Solnorel.Player
         // The result card: over the whole play screen, hidden by its CanvasGroup's alpha.
         static void Result(Transform play, GameController game)
         {
-            var shade = SceneKit.Fill(play, "Result", new Color(0f, 0f, 0f, .55f));
-            shade.raycastTarget = true;
+            var shade = SceneKit.Fill(play, "Result", new Color(0f, 0f, 0f, .55f), true);
             var view = shade.gameObject.AddComponent<ResultView>();
             view.controller = game;
             view.group = shade.gameObject.AddComponent<CanvasGroup>();
@@ -318,8 +306,8 @@ namespace Solnorel.Player
             view.title = Label(card, "Title", 44, Top, new Vector2(0, -70), new Vector2(700, 60), UiKit.Ink);
             view.body = Label(card, "Body", 22, Top, new Vector2(0, -140), new Vector2(680, 110), UiKit.InkSoft);
             view.starsRow = UiKit.Box("Stars", card).Place(Top, new Vector2(0, -262), new Vector2(160, 44)).gameObject;
-            view.starFull = PrototypeTheme.Blank("Star Full");
-            view.starEmpty = PrototypeTheme.Blank("Star Empty");
+            view.starFull = SceneKit.Blank("Star Full");
+            view.starEmpty = SceneKit.Blank("Star Empty");
             for (int i = 0; i < 3; i++)
                 view.stars[i] = Img(view.starsRow.transform, $"Star {i + 1}", UiKit.Gold, Mid, new Vector2(-56 + i * 56, 0), new Vector2(44, 44));
             var stats = new TMP_Text[8];

@@ -1,8 +1,8 @@
-using System.Collections.Generic;
 using Solnorel.Features;
 using TMPro;
 using UnityEngine;
 using UnityEngine.U2D;
+using static Solnorel.Player.SceneKit;
 
 namespace Solnorel.Player
 {
@@ -10,38 +10,17 @@ namespace Solnorel.Player
     // Art is missing: blank sprites, tinted per part.
     static class PrototypeTheme
     {
-        static readonly Dictionary<string, Sprite> sprites = new Dictionary<string, Sprite>();
         static readonly Color Warm = new Color(1f, .78f, .45f), Cool = new Color(.55f, .9f, .85f), Stone = new Color(.42f, .4f, .38f);
-
-        // A blank sprite of w×h units with its pivot at (px, py).
-        public static Sprite Blank(string name, float w = 1f, float h = 1f, float px = .5f, float py = .5f)
-        {
-            if (sprites.TryGetValue(name, out var known)) return known;
-            var texture = new Texture2D((int)(w * 16), (int)(h * 16)) { name = name };
-            var sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(px, py), 16);
-            sprite.name = name;
-            return sprites[name] = sprite;
-        }
-
-        static Transform Node(Transform parent, string name, float y = 0f)
-        {
-            var t = new GameObject(name).transform;
-            t.SetParent(parent, false);
-            t.localPosition = new Vector3(0f, y, 0f);
-            return t;
-        }
 
         public static SpriteRenderer Picture(Transform parent, string name, Sprite sprite, Color color, float scale = 1f, int order = 0, float y = 0f)
         {
-            var r = Node(parent, name, y).gameObject.AddComponent<SpriteRenderer>();
+            var r = Add<SpriteRenderer>(parent, name, y);
             r.transform.localScale = new Vector3(scale, scale, 1f);
             r.sprite = sprite;
             r.color = color;
             r.sortingOrder = order;
             return r;
         }
-
-        public static Material Shaded(string shader) => new Material(Shader.Find("Solnorel/" + shader)) { name = shader };
 
         // A light cut out of the night: the glow sprite on the hole itself.
         static DarkHole Hole(Transform parent, string name, float radius, Color color, bool on = true)
@@ -65,8 +44,8 @@ namespace Solnorel.Player
         static CellView Lamp(char glyph, bool grand)
         {
             var cell = Cell(glyph, Stone);
-            var lamp = Node(cell.transform, grand ? "Grand Lamp" : "Lamp").gameObject.AddComponent<LampView>();
-            var post = Blank("Lamp Post", .3f, 1f, .5f, 0f);
+            var lamp = Add<LampView>(cell.transform, grand ? "Grand Lamp" : "Lamp");
+            var post = Blank("Lamp Post", .3f, 1f, true);
             lamp.grand = grand;
             lamp.popTarget = lamp.transform;
             lamp.unlit = Picture(lamp.transform, "Unlit", post, Stone * .6f, grand ? 1.3f : 1f, 10).gameObject;
@@ -74,7 +53,7 @@ namespace Solnorel.Player
             lamp.lit.SetActive(false);
             lamp.flash = Picture(lamp.transform, "Flash", Blank("Glow"), new Color(1f, .9f, .7f, 0f), .8f, 11, .9f);
             lamp.rays = Picture(lamp.transform, "Rays", Blank("Rays", 2f, 2f), new Color(1f, .85f, .5f, 0f), 1f, 9, .9f);
-            lamp.sparks = Node(lamp.transform, "Sparks", .9f).gameObject.AddComponent<ParticleSystem>();
+            lamp.sparks = Add<ParticleSystem>(lamp.transform, "Sparks", .9f);
             lamp.hole = Hole(lamp.transform, "Light", grand ? 2.6f : 1.8f, Warm, false);
             cell.lamp = lamp;
             return cell;
@@ -83,12 +62,12 @@ namespace Solnorel.Player
         static CellView Vent()
         {
             var cell = Cell('G', Stone);
-            var vent = Node(cell.transform, "Vent").gameObject.AddComponent<VentView>();
+            var vent = Add<VentView>(cell.transform, "Vent");
             vent.full = Picture(vent.transform, "Full", Blank("Vent", .6f, .4f), Cool, 1f, 5).gameObject;
             vent.spent = Picture(vent.transform, "Spent", Blank("Vent"), Stone * .6f, 1f, 5).gameObject;
             vent.spent.SetActive(false);
             vent.hole = Hole(vent.transform, "Gas Glow", 1.2f, Cool);
-            vent.burst = Picture(vent.transform, "Burst", Blank("Burst", .5f, 1.2f, .5f, 0f), new Color(.6f, .95f, 1f, 0f), 1f, 12);
+            vent.burst = Picture(vent.transform, "Burst", Blank("Burst", .5f, 1.2f, true), new Color(.6f, .95f, 1f, 0f), 1f, 12);
             cell.vent = vent;
             return cell;
         }
@@ -96,8 +75,8 @@ namespace Solnorel.Player
         static CellView Bridge()
         {
             var cell = Cell('B', new Color(.45f, .32f, .2f));
-            var bridge = Node(cell.transform, "Bridge").gameObject.AddComponent<BridgeView>();
-            bridge.deck = Picture(bridge.transform, "Plank", Blank("Plank", 1f, .35f, 0f), new Color(.5f, .36f, .22f), 1f, 2);
+            var bridge = Add<BridgeView>(cell.transform, "Bridge");
+            bridge.deck = Picture(bridge.transform, "Plank", Blank("Plank", 1f, .35f), new Color(.5f, .36f, .22f), 1f, 2);
             bridge.leaf = Picture(bridge.transform, "Leaf", Blank("Leaf", .9f, .5f), new Color(.55f, .4f, .25f), 1f, 6).transform;
             cell.bridge = bridge;
             return cell;
@@ -105,7 +84,7 @@ namespace Solnorel.Player
 
         static StreetLink Street(string name, bool bridge, Color color)
         {
-            var link = new GameObject(name, typeof(StreetLink)).GetComponent<StreetLink>();
+            var link = new GameObject(name).AddComponent<StreetLink>();
             link.GetComponent<SpriteShapeRenderer>().color = color;
             link.bridgeLink = bridge;
             return link;
@@ -151,7 +130,7 @@ namespace Solnorel.Player
 
             theme.street = Street("Street", false, Stone);
             theme.bridgeStreet = Street("Bridge Street", true, new Color(.5f, .36f, .22f));
-            theme.square = new GameObject("Paved Square", typeof(PavedSquare)).GetComponent<PavedSquare>();
+            theme.square = new GameObject("Paved Square").AddComponent<PavedSquare>();
             var water = Picture(null, "Water", Blank("Water Plane"), new Color(.1f, .2f, .35f), 1f, -5);
             water.sharedMaterial = Shaded("Water");
             theme.water = water.gameObject.AddComponent<WaterSurface>();
@@ -159,7 +138,7 @@ namespace Solnorel.Player
             // The plate under the map, with its dashed border crawling round (a LineRenderer).
             var plate = Picture(null, "Map Plate", Blank("Plate"), new Color(.2f, .17f, .14f), 1f, -10);
             plate.drawMode = SpriteDrawMode.Sliced;
-            var border = Node(plate.transform, "Dashed Border").gameObject.AddComponent<LineRenderer>();
+            var border = Add<LineRenderer>(plate.transform, "Dashed Border");
             border.sharedMaterial = Shaded("Dash");
             border.gameObject.AddComponent<TextureScroll>();
             theme.mapPlate = plate.gameObject;
@@ -176,9 +155,9 @@ namespace Solnorel.Player
             theme.costBubble.gameObject.AddComponent<AppearPop>();
             theme.floater = Tag<Floater>("Floater", Warm);
 
-            theme.houses.Add(Standing("House", Blank("House", .5f, .6f, .5f, 0f), new Color(.3f, .26f, .24f), 7));
-            theme.houses.Add(Standing("Tall House", Blank("Tall House", .45f, .85f, .5f, 0f), new Color(.27f, .24f, .26f), 7));
-            var tree = Standing("Tree", Blank("Tree", .45f, .7f, .5f, 0f), new Color(.16f, .24f, .17f), 7);
+            theme.houses.Add(Standing("House", Blank("House", .5f, .6f, true), new Color(.3f, .26f, .24f), 7));
+            theme.houses.Add(Standing("Tall House", Blank("Tall House", .45f, .85f, true), new Color(.27f, .24f, .26f), 7));
+            var tree = Standing("Tree", Blank("Tree", .45f, .7f, true), new Color(.16f, .24f, .17f), 7);
             tree.transform.Find("Body").gameObject.AddComponent<Sway>();
             theme.trees.Add(tree);
             return theme;
@@ -189,16 +168,16 @@ namespace Solnorel.Player
             var view = new GameObject("Lamplighter").AddComponent<PlayerView>();
             var t = view.transform;
             view.flipRoot = Node(t, "Flip");
-            view.body = Picture(view.flipRoot, "Body", Blank("Lamplighter", .45f, .8f, .5f, 0f), new Color(.2f, .18f, .25f), 1f, 20).transform;
-            var flame = Picture(view.body, "Torch Flame", Blank("Flame", .2f, .3f, .5f, 0f), Warm, 1f, 21, .8f);
+            view.body = Picture(view.flipRoot, "Body", Blank("Lamplighter", .45f, .8f, true), new Color(.2f, .18f, .25f), 1f, 20).transform;
+            var flame = Picture(view.body, "Torch Flame", Blank("Flame", .2f, .3f, true), Warm, 1f, 21, .8f);
             view.torchFlame = flame.transform;
             flame.transform.localPosition = new Vector3(.2f, .8f, 0f);
             view.torchHole = Hole(t, "Torch Light", 2f, Warm);
             view.torchHalo = Hole(t, "Torch Halo", 3.8f, new Color(1f, .78f, .45f, .3f));
             view.groundGlow = Picture(t, "Ground Glow", Blank("Glow"), new Color(1f, .78f, .45f, .35f), 1.4f, 2);
             view.torchTint = new[] { flame };
-            view.dust = Node(t, "Dust").gameObject.AddComponent<ParticleSystem>();
-            view.embers = Node(flame.transform, "Embers").gameObject.AddComponent<ParticleSystem>();
+            view.dust = Add<ParticleSystem>(t, "Dust");
+            view.embers = Add<ParticleSystem>(flame.transform, "Embers");
             // Named poses of the figure; the idle one shows the body.
             var poses = view.gameObject.AddComponent<StateSwitch>();
             poses.states.Add(new StateSwitch.StateEntry { state = "idle", show = new[] { view.body.gameObject } });

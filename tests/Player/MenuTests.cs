@@ -33,8 +33,7 @@ namespace Solnorel.Tests.Player
             Assert.Equal(3, r.Screens.Count);
             Assert.All(r.Screens.Skip(1), s => Assert.True(s.Contains("button \"Новая игра\" [on]") && !s.Contains("Назад"), s));
 
-            r = PlayerRun.Start("click Выбрать уровень\nwait 1\nscreen\nclick 1. Первый обход\nwait 2\nscreen",
-                NewPrefs("{\"solnorel2.progress.tutorial-02\":\"{\\\"stars\\\":3,\\\"best\\\":9,\\\"spent\\\":60}\"}"));
+            r = PlayerRun.Start("click Выбрать уровень\nwait 1\nscreen\nclick 1. Первый обход\nwait 2\nscreen", Won(0));
             Assert.Equal((7, 1), (Count(r.Screens[0], "text \"Закрыт\""), Count(r.Screens[0], "text \"Доступен\"")));
             Assert.Contains("button \"1. Первый обход\" [on]", r.Screens[0]);
             Shows(r.Screens[1], "scene: Assets/Solnorel/PerspectiveLevels/Scenes/Night01_Perspective.unity", "НОЧЬ 1");
@@ -74,7 +73,7 @@ namespace Solnorel.Tests.Player
         [Fact] // Issue 6: -menu-check runs through the player, writes passed.txt and exits 0.
         public void MenuCheck_Passes()
         {
-            var dir = Path.Combine(Path.GetTempPath(), "solnorel-menu-check-" + System.Guid.NewGuid().ToString("N"));
+            var dir = Temp("menu-check");
             var r = PlayerRun.Start("wait 600", null, "-menu-check", dir);
             Assert.True(r.Code == 0 && File.Exists(Path.Combine(dir, "passed.txt")), r.Err);
         }

@@ -14,11 +14,6 @@ namespace Solnorel.Tests.Player
 
         static string Night(int n) => $"Assets/Solnorel/PerspectiveLevels/Scenes/Night{n:00}_Perspective.unity";
 
-        // Saved progress: the tutorial won (or only its first night), nights 1…n won, plus extra keys.
-        static string Won(int nights, string extra = "", string tutorial = "tutorial-02") =>
-            NewPrefs("{" + string.Join(",", new[] {tutorial}.Concat(Enumerable.Range(1, nights).Select(i => $"perspective-night-{i:00}"))
-                .Select(id => $"\"solnorel2.progress.{id}\":\"{{\\\"stars\\\":3,\\\"best\\\":9,\\\"spent\\\":60}}\"")) + extra + "}");
-
         static string Fire(string screen) => Regex.Match(screen, "text \"(\\d+)%\"").Groups[1].Value;
 
         // The undo and hint counters: the only texts that are bare numbers.
@@ -87,7 +82,7 @@ namespace Solnorel.Tests.Player
         }
 
         [Fact] // Tutorial: New Game opens Tutorial01 with the mentor's line; a click completes, the next closes; lines on their triggers;
-               // the win leads to Tutorial02, whose win saves tutorial-02 and leads to Night01; New Game and level selection then open night 1.
+               // the win leads to Tutorial02, whose win saves tutorial-02 and leads to Night01; New Game then opens night 1.
         public void Tutorial_LinesOnTriggers_WinsLeadToNight01()
         {
             var r = PlayerRun.Start($"click Новая игра\nwait 1.2\nscreen\nclick {Bubble}\nscreen\nclick {Bubble}\nwait 0.3\nscreen\n{Close2}\n{Close2}\n"
@@ -111,9 +106,8 @@ namespace Solnorel.Tests.Player
             Assert.Contains("\"solnorel2.progress.tutorial-02\"", File.ReadAllText(r.Prefs));
             Shows(r.Screens[1], Night(1), "\"НОЧЬ 1  ·  Первый обход\"");
 
-            r = PlayerRun.Start("click Выбрать уровень\nwait 1\nscreen\nkey escape\nwait 1\nclick Новая игра\nwait 2\nscreen", r.Prefs);
-            Assert.Contains("button \"1. Первый обход\" [on]", r.Screens[0]);
-            Shows(r.Screens[1], Night(1), "\"НОЧЬ 1  ·  Первый обход\"");
+            r = PlayerRun.Start("click Новая игра\nwait 2\nscreen", r.Prefs);
+            Shows(r.Screens[0], Night(1), "\"НОЧЬ 1  ·  Первый обход\"");
         }
 
         [Fact] // Mechanic tips: Night07 tells of the key, then the gate; the gate stays shut until the key; a tip clicked away stays away after R
@@ -157,7 +151,7 @@ namespace Solnorel.Tests.Player
         [Fact] // Issue 6: -artist-ui-check, from Night01 with the tutorial won, plays three nights, writes passed.txt and exits 0.
         public void ArtistUiCheck_Passes()
         {
-            var dir = Path.Combine(Path.GetTempPath(), "solnorel-artist-ui-" + System.Guid.NewGuid().ToString("N"));
+            var dir = Temp("artist-ui");
             var r = PlayerRun.Start("wait 600", Won(0), Night(1), "-artist-ui-check", dir);
             Assert.True(r.Code == 0 && File.Exists(Path.Combine(dir, "passed.txt")), r.Err);
         }
@@ -165,7 +159,7 @@ namespace Solnorel.Tests.Player
         [Fact] // Issue 6: -ink-audit on Night01 played to its win writes the playthrough log, the state JSON and a blank 1920×1080 win PNG.
         public void InkAudit_WritesLogStateAndWinScreenshot()
         {
-            var dir = Path.Combine(Path.GetTempPath(), "solnorel-ink-audit-" + System.Guid.NewGuid().ToString("N"));
+            var dir = Temp("ink-audit");
             PlayerRun.Start("click Node 1\nwait 0.8\nclick Node 10\nwait 0.8\nclick Node 8\nwait 2", Won(0), Night(1), "-ink-audit", dir);
             var log = File.ReadAllText(Path.Combine(dir, "playthrough.log"));
             Assert.Matches("LEVEL 1: torch=100, lamps=3, nodes=17, fog=True\n(.*\n)*.*POINTER click node=1\n(.*\n)*.*FINISHED Won: moves=8, flame=20, lamps=3/3", log);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -15,12 +16,20 @@ namespace Solnorel.Tests.Player
         public string Out, Err, Prefs;
         public readonly List<string> Screens = new List<string>();
 
+        /// <summary>A fresh path in the temp folder.</summary>
+        public static string Temp(string kind) => Path.Combine(Path.GetTempPath(), $"solnorel-{kind}-{Guid.NewGuid():N}");
+
         public static string NewPrefs(string json = null)
         {
-            var path = Path.Combine(Path.GetTempPath(), $"solnorel-prefs-{Guid.NewGuid():N}.json");
+            var path = Temp("prefs") + ".json";
             if (json != null) File.WriteAllText(path, json);
             return path;
         }
+
+        /// <summary>Saved progress: the tutorial won (or only its first night), nights 1…n won, plus extra keys.</summary>
+        public static string Won(int nights, string extra = "", string tutorial = "tutorial-02") =>
+            NewPrefs("{" + string.Join(",", new[] {tutorial}.Concat(Enumerable.Range(1, nights).Select(i => $"perspective-night-{i:00}"))
+                .Select(id => $"\"solnorel2.progress.{id}\":\"{{\\\"stars\\\":3,\\\"best\\\":9,\\\"spent\\\":60}}\"")) + extra + "}");
 
         public static PlayerRun Start(string script, string prefs = null, params string[] args)
         {

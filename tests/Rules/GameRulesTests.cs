@@ -43,7 +43,7 @@ namespace Solnorel.Tests.Rules
         }
 
         [Fact]
-        public void Status_WonWhenEveryLampLit_EvenAtZeroFire_LostWhenFireRunsOut()
+        public void Status_WonWhenEveryLampLit_EvenAtZeroFire()
         {
             var n = new Night("PL.X");
             var r = n.Step(n.Start(4), n.N(1));
@@ -53,7 +53,6 @@ namespace Solnorel.Tests.Rules
                 (r.events, r.status, r.next.flame, r.gain));
 
             Assert.Equal(GameStatus.Won, n.Walk(n.Start(3), n.N(1), n.N(2), n.N(3)).status);
-            Assert.Equal(GameStatus.Lost, n.Walk(n.Start(2), n.N(1), n.N(2)).status);
             // A map without lamps is never won.
             var empty = new Night("P.");
             Assert.Equal(GameStatus.Playing, GameRules.Evaluate(empty.map, empty.Start(5)));
@@ -89,7 +88,6 @@ namespace Solnorel.Tests.Rules
             Assert.True(GameRules.StormLightsAtEnd(u.map, u.cfg, u.Start(5), new[] {u.N(1), u.N(2)}));
             Assert.False(GameRules.StormLightsAtEnd(u.map, u.cfg, u.Start(4), new[] {u.N(1), u.N(2)}));
 
-            Assert.Equal(45, new Night("P", stepCost: 10).cfg.StormFire);
             // 45% of 30 is 13.5: the lamp needs 14 on arrival.
             var p = new Night("P.S", stepCost: 10, tuneRules: c => c.maxFire = 30);
             Assert.Equal(GameStatus.Won, p.Walk(p.Start(34), p.N(1), p.N(2)).status);

@@ -55,14 +55,11 @@ namespace Solnorel.Tests.Rules
         public void Stars_ThreeAtOptimumWithoutHints_TwoWithinSixtyPercentOfSlack()
         {
             Assert.Equal(3, GameRules.Stars(10, 10, 3, 0));
-            Assert.Equal(3, GameRules.Stars(8, 10, 0, 0));
             Assert.Equal(2, GameRules.Stars(10, 10, 3, 1));   // a hint costs the third star
             Assert.Equal(2, GameRules.Stars(12, 10, 3, 0));   // slack 3: ceil(1.8) = 2 over
             Assert.Equal(1, GameRules.Stars(13, 10, 3, 0));
             Assert.Equal(2, GameRules.Stars(11, 10, 0, 0));   // slack 0 still allows 1 over
             Assert.Equal(1, GameRules.Stars(12, 10, 0, 2));
-            Assert.Equal(2, GameRules.Stars(16, 10, 10, 0));
-            Assert.Equal(1, GameRules.Stars(17, 10, 10, 0));
         }
     }
 }

@@ -1,6 +1,6 @@
 using System;
-using System.IO;
 using System.Linq;
+using Solnorel.Tests.Player;
 using UnityEngine;
 using Xunit;
 
@@ -10,7 +10,7 @@ namespace Solnorel.Tests.Rules
     {
         static string FreshPrefs()
         {
-            var path = Path.Combine(Path.GetTempPath(), "solnorel-prefs-" + Guid.NewGuid().ToString("N") + ".json");
+            var path = PlayerRun.NewPrefs();
             Environment.SetEnvironmentVariable("UNITY_PLAYERPREFS", path);
             PlayerPrefs.DeleteAll();
             return path;

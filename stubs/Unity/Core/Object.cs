@@ -8,9 +8,9 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { DontSaveInBuild = 16, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -30,15 +30,8 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static implicit operator bool(Object o) => !IsNull(o);
 
-        public static void Destroy(Object obj) => Destroy(obj, 0f);
-        public static void Destroy(Object obj, float t)
-        {
-            if (IsNull(obj)) return;
-            if (t <= 0f) World.pendingDestroy.Add(obj);
-            else World.delayedDestroy.Add((Time.time + t, obj));
-        }
+        public static void Destroy(Object obj) { if (!IsNull(obj)) World.pendingDestroy.Add(obj); }
         public static void DestroyImmediate(Object obj) => World.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => World.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target)
         {
             var go = target as GameObject ?? (target as Component)?.gameObject;
@@ -47,11 +40,9 @@ namespace UnityEngine
             go.SetSceneRecursive(SceneManager.dontDestroyScene);
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)World.Clone(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)World.Clone(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)World.Clone(original, parent, worldPositionStays, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)World.Clone(original, null, false, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)World.Clone(original, parent, false, position, rotation);
+        public static T Instantiate<T>(T original) where T : Object => (T)World.Clone(original, null, null, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)World.Clone(original, parent, null, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)World.Clone(original, parent, position, rotation);
 
         public static T FindFirstObjectByType<T>() where T : Object => FindFirstObjectByType<T>(FindObjectsInactive.Exclude);
         public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => World.Find(typeof(T), inactive == FindObjectsInactive.Include).OfType<T>().FirstOrDefault();
@@ -75,7 +66,6 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Array.Empty<Type>()) { }
         public GameObject(string name, params Type[] types)
         {
@@ -95,7 +85,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => !destroyed && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public Scene scene => sceneRef;
@@ -119,7 +108,7 @@ namespace UnityEngine
         {
             if (typeof(Transform).IsAssignableFrom(type)) return World.ReplaceTransform(this, type);
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var need in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+                foreach (var need in new[] { req.m_Type0, req.m_Type1 })
                     if (need != null && GetComponent(need) == null) AddComponent(need);
             if (type.IsDefined(typeof(DisallowMultipleComponent), true) && GetComponent(type) != null) return null;
             var c = (Component)Activator.CreateInstance(type, true);
@@ -130,12 +119,9 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T[] GetComponents<T>() => components.Where(c => c is T && !c.destroyed).Cast<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => World.InChildren(this, includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
         public T GetComponentInParent<T>(bool includeInactive = false) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInParent<T>(bool includeInactive = false)
         {
@@ -155,16 +141,12 @@ namespace UnityEngine
         public GameObject gameObject => owner;
         public Transform transform => owner?.transform;
         public override string name { get => owner?.name ?? ""; set { if (owner != null) owner.name = value; } }
-        public string tag { get => owner.tag; set => owner.tag = value; }
-        public Component GetComponent(Type type) => owner.GetComponent(type);
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
+        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T[] GetComponents<T>() => owner.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => owner.GetComponents(results);
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => owner.GetComponentsInChildren(includeInactive, results);
-        public void GetComponentsInChildren<T>(List<T> results) => owner.GetComponentsInChildren(false, results);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
         public T GetComponentInParent<T>(bool includeInactive = false) => owner.GetComponentInParent<T>(includeInactive);
         internal virtual bool IsEnabled => true;
     }
@@ -198,11 +180,9 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type)
+        public static T CreateInstance<T>() where T : ScriptableObject
         {
-            var so = (ScriptableObject)Activator.CreateInstance(type, true);
-            so.name = "";
+            var so = (T)Activator.CreateInstance(typeof(T), true);
             World.Invoke(so, "Awake");
             World.Invoke(so, "OnEnable");
             return so;

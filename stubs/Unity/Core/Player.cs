@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 namespace UnityEngine.StandIn
 {
@@ -16,11 +17,6 @@ namespace UnityEngine.StandIn
         public const float LingerSeconds = 600f;
         public static string[] BuildScenes { get; private set; } = Array.Empty<string>();
         public static IReadOnlyDictionary<string, Action> Builders { get; private set; } = new Dictionary<string, Action>();
-        /// Set by the UI part: the visible texts and buttons, top to bottom.
-        public static Func<IEnumerable<string>> ScreenLines;
-        /// Set by the UI part: the screen point of the active UI object (or button caption) named so.
-        public static Func<string, Vector2?> LocateUi;
-        public static event Action FrameStart, FrameEnd;
         internal static readonly List<AsyncOperation> operations = new List<AsyncOperation>();
         internal static int? QuitCode;
 
@@ -33,15 +29,14 @@ namespace UnityEngine.StandIn
             BuildScenes = buildScenes;
             Builders = new Dictionary<string, Action>(builders);
             var first = args.FirstOrDefault(a => !a.StartsWith("-") && SceneManager.Resolve(a) != null) is string s ? SceneManager.Resolve(s) : buildScenes.FirstOrDefault();
-            foreach (var m in Methods<PlayerInitAttribute>(typeof(Player).Assembly)) m.Invoke(null, null);
             var game = AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetReferencedAssemblies().Any(r => r.Name == "UnityEngine")).ToList();
-            RunHooks(game, RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded, RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad);
+            RunHooks(game, RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.BeforeSceneLoad);
             if (first == null || !Builders.ContainsKey(first))
             {
                 Console.Error.WriteLine($"The player has no builder for the scene '{first}': nothing to open.");
                 return 1;
             }
-            SceneManager.Load(first, LoadSceneMode.Single);
+            SceneManager.Load(first);
             RunHooks(game, RuntimeInitializeLoadType.AfterSceneLoad);
             string line;
             while (!QuitCode.HasValue && (line = input.ReadLine()) != null)
@@ -50,14 +45,11 @@ namespace UnityEngine.StandIn
             return QuitCode ?? 0;
         }
 
-        static IEnumerable<MethodInfo> Methods<T>(Assembly a) where T : Attribute =>
-            a.GetTypes().SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)).Where(m => m.IsDefined(typeof(T)));
-
         static void RunHooks(List<Assembly> game, params RuntimeInitializeLoadType[] types)
         {
             foreach (var type in types)
-                foreach (var m in game.SelectMany(Methods<RuntimeInitializeOnLoadMethodAttribute>))
-                    if (m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>().loadType == type)
+                foreach (var m in game.SelectMany(a => a.GetTypes()).SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)))
+                    if (m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()?.loadType == type)
                         try { m.Invoke(null, null); } catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 
@@ -65,10 +57,10 @@ namespace UnityEngine.StandIn
         {
             Time.Advance();
             InputDevice.BeginFrame();
-            FrameStart?.Invoke();
+            UiWorld.BeginFrame();
             foreach (var op in operations.ToList()) if (op.Tick()) operations.Remove(op);
             World.Frame();
-            FrameEnd?.Invoke();
+            UiWorld.Layout();
             World.EndOfFrame();
         }
 
@@ -95,13 +87,13 @@ namespace UnityEngine.StandIn
                 case "click":
                     var at = Point(arg);
                     if (at == null) { Console.Error.WriteLine("nothing named: " + arg); break; }
-                    Mouse.current.MoveTo(at.Value);
+                    Mouse.current.WarpCursorPosition(at.Value);
                     if (parts[0] == "click") { Mouse.current.QueueClick(); Frames(2); }
                     else Frames(1);
                     break;
                 case "screen":
                     Console.Out.WriteLine("scene: " + SceneManager.GetActiveScene().path);
-                    foreach (var l in ScreenLines?.Invoke() ?? Enumerable.Empty<string>()) Console.Out.WriteLine(l);
+                    foreach (var l in UiWorld.Lines()) Console.Out.WriteLine(l);
                     break;
                 case "quit":
                     QuitCode = QuitCode ?? 0;
@@ -117,7 +109,7 @@ namespace UnityEngine.StandIn
             var xy = arg.Split(' ');
             if (xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
                 && float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y)) return new Vector2(x, y);
-            var ui = LocateUi?.Invoke(arg);
+            var ui = UiWorld.Locate(arg);
             if (ui != null) return ui;
             var go = World.Find(typeof(GameObject), false).Cast<GameObject>().FirstOrDefault(g => g.name == arg);
             var cam = Camera.main;

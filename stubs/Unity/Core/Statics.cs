@@ -29,23 +29,19 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.Out.WriteLine(message);
-        public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarning(object message) => Console.Error.WriteLine("warning: " + message);
         public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Console.Error.WriteLine("error: " + message);
         public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => Console.Error.WriteLine("exception: " + exception);
-        public static void LogException(Exception exception, Object context) => LogException(exception);
     }
 
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, Windowed = 3 }
 
     public struct Resolution
     {
         public int width { get; set; }
         public int height { get; set; }
-        public override string ToString() => $"{width} x {height}";
     }
 
     public static class Screen
@@ -54,28 +50,19 @@ namespace UnityEngine
         public static int height { get; private set; } = 1080;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
         public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
-        public static float dpi => 96f;
         public static Resolution currentResolution => new Resolution { width = 1920, height = 1080 };
         public static Resolution[] resolutions => new[]
         {
             new Resolution { width = 1280, height = 720 }, new Resolution { width = 1600, height = 900 }, new Resolution { width = 1920, height = 1080 }
         };
         public static void SetResolution(int w, int h, FullScreenMode mode) { width = w; height = h; fullScreenMode = mode; }
-        public static void SetResolution(int w, int h, bool full) => SetResolution(w, h, full ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
     }
-
-    public enum RuntimePlatform { LinuxPlayer = 13 }
 
     public static class Application
     {
         public static bool isPlaying => true;
         public static bool isEditor => false;
-        public static bool isFocused => true;
         public static bool runInBackground { get; set; }
-        public static int targetFrameRate { get; set; } = -1;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static string version => "1.0";
-        public static string productName => "Solnorel";
         public static event Action quitting;
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)

@@ -13,7 +13,6 @@ namespace UnityEngine
         internal const BindingFlags AnyInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
         internal static readonly List<GameObject> objects = new List<GameObject>();
         internal static readonly List<Object> pendingDestroy = new List<Object>();
-        internal static readonly List<(float at, Object obj)> delayedDestroy = new List<(float, Object)>();
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
         internal static int assetDepth, deferDepth;
         static readonly List<Component> deferred = new List<Component>();
@@ -142,19 +141,13 @@ namespace UnityEngine
                 m = x.GetMethods(AnyInstance | BindingFlags.DeclaredOnly).FirstOrDefault(mi => mi.Name == name && mi.GetParameters().Length == 0);
             return methods[(t, name)] = m;
         }
-        internal static bool Has(Object o, string name) => Method(o.GetType(), name) != null;
 
-        internal static object Invoke(Object o, string name)
+        internal static void Invoke(Object o, string name)
         {
             var m = Method(o.GetType(), name);
-            if (m == null) return null;
-            try
-            {
-                var r = m.Invoke(o, null);
-                if (r is IEnumerator e && o is MonoBehaviour mb && name == "Start") StartCoroutine(mb, e);
-                return r;
-            }
-            catch (TargetInvocationException e) { Debug.LogException(e.InnerException); return null; }
+            if (m == null) return;
+            try { if (m.Invoke(o, null) is IEnumerator e && o is MonoBehaviour mb && name == "Start") StartCoroutine(mb, e); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 
         // ---------- frames ----------
@@ -168,15 +161,14 @@ namespace UnityEngine
                 Invoke(c, "Start");
             }
             live = Ordered(live).ToList();
-            foreach (var c in live) if (c.started && c.enabledDelivered && !c.destroyed && Has(c, "Update")) Invoke(c, "Update");
+            foreach (var c in live) if (c.started && c.enabledDelivered && !c.destroyed) Invoke(c, "Update");
             StepCoroutines(false);
-            foreach (var c in live) if (c.started && c.enabledDelivered && !c.destroyed && Has(c, "LateUpdate")) Invoke(c, "LateUpdate");
+            foreach (var c in live) if (c.started && c.enabledDelivered && !c.destroyed) Invoke(c, "LateUpdate");
         }
 
         internal static void EndOfFrame()
         {
             StepCoroutines(true);
-            foreach (var d in delayedDestroy.Where(d => d.at <= Time.time).ToList()) { delayedDestroy.Remove(d); pendingDestroy.Add(d.obj); }
             while (pendingDestroy.Count > 0)
             {
                 var list = pendingDestroy.ToList();
@@ -228,7 +220,7 @@ namespace UnityEngine
         }
 
         // ---------- copies (Instantiate) ----------
-        internal static Object Clone(Object original, Transform parent, bool stays, Vector3? pos, Quaternion? rot)
+        internal static Object Clone(Object original, Transform parent, Vector3? pos, Quaternion? rot)
         {
             if (original is GameObject || original is Component)
             {
@@ -240,7 +232,7 @@ namespace UnityEngine
                 foreach (var pair in map.ToList())
                     if (pair.Key is Component c) CopyFields(c, (Component)pair.Value, map, IsEngine(c.GetType()));
                 var t = copy.transform;
-                if (parent != null) t.SetParent(parent, stays);
+                if (parent != null) t.SetParent(parent, false);
                 if (pos.HasValue) { t.position = pos.Value; t.rotation = rot.Value; }
                 var scene = parent != null ? parent.gameObject.scene : NewObjectScene();
                 copy.SetSceneRecursive(scene);
@@ -324,7 +316,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal readonly MonoBehaviour owner;
         readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
@@ -341,8 +333,7 @@ namespace UnityEngine
                 case null: return !endOfFrame;
                 case WaitForEndOfFrame _: return endOfFrame;
                 case WaitForSeconds w: return !endOfFrame && Time.time >= w.until;
-                case WaitForSecondsRealtime r: return !endOfFrame && !r.keepWaiting;
-                case CustomYieldInstruction c: return !endOfFrame && !c.keepWaiting;
+                case WaitForSecondsRealtime r: return !endOfFrame && Time.realtimeSinceStartup >= r.until;
                 case Coroutine c: return !endOfFrame && c.done;
                 case AsyncOperation op: return !endOfFrame && op.isDone;
                 default: return !endOfFrame;
@@ -363,9 +354,9 @@ namespace UnityEngine
                 catch (Exception e) { Debug.LogException(e); done = true; return; }
                 if (!next) { stack.Pop(); continue; }
                 var cur = stack.Peek().Current;
-                if (cur is IEnumerator nested && !(cur is CustomYieldInstruction)) { stack.Push(nested); continue; }
+                if (cur is IEnumerator nested) { stack.Push(nested); continue; }
                 if (cur is WaitForSeconds w) w.until = Time.time + w.seconds;
-                if (cur is WaitForSecondsRealtime r) r.Begin();
+                if (cur is WaitForSecondsRealtime r) r.until = Time.realtimeSinceStartup + r.seconds;
                 waiting = cur;
                 return;
             }
@@ -375,26 +366,15 @@ namespace UnityEngine
         int lastFrame = -1;
     }
 
-    public class YieldInstruction { }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForEndOfFrame { }
+    public sealed class WaitForSeconds
     {
         internal readonly float seconds; internal float until;
         public WaitForSeconds(float seconds) => this.seconds = seconds;
     }
-    public abstract class CustomYieldInstruction : IEnumerator
+    public sealed class WaitForSecondsRealtime
     {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        public float waitTime { get; set; }
-        float until = -1;
-        public WaitForSecondsRealtime(float time) => waitTime = time;
-        internal void Begin() => until = Time.realtimeSinceStartup + waitTime;
-        public override bool keepWaiting => Time.realtimeSinceStartup < until;
+        internal readonly float seconds; internal float until;
+        public WaitForSecondsRealtime(float time) => seconds = time;
     }
 }

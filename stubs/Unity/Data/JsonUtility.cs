@@ -29,12 +29,11 @@ namespace UnityEngine
             return text.ToString();
         }
 
-        public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-        public static object FromJson(string json, Type type)
+        public static T FromJson<T>(string json)
         {
-            var obj = Activator.CreateInstance(type, true);
+            var obj = Activator.CreateInstance(typeof(T), true);
             FromJsonOverwrite(json, obj);
-            return obj;
+            return (T)obj;
         }
 
         // Unity reports bad JSON as ArgumentException; the game catches that.

@@ -7,10 +7,8 @@ namespace UnityEngine.InputSystem.Controls
     public class ButtonControl
     {
         bool down, pressedFrame, releasedFrame;
-        public bool isPressed => down;
         public bool wasPressedThisFrame => pressedFrame;
         public bool wasReleasedThisFrame => releasedFrame;
-        public float ReadValue() => down ? 1f : 0f;
         internal void Set(bool value)
         {
             pressedFrame = value && !down;
@@ -33,11 +31,8 @@ namespace UnityEngine.InputSystem
 
     public enum Key
     {
-        None, Space, Enter, Tab, Backquote, Quote, Semicolon, Comma, Period, Slash, Backslash, LeftBracket, RightBracket, Minus, Equals,
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
-        LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl, LeftMeta, RightMeta, ContextMenu, Escape,
-        LeftArrow, RightArrow, UpArrow, DownArrow, Backspace, PageDown, PageUp, Home, End, Insert, Delete
+        Enter, A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Escape, LeftArrow, RightArrow, UpArrow, DownArrow
     }
 
     public abstract class InputDevice
@@ -68,7 +63,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl this[Key key] => keys[(int)key];
         public ButtonControl escapeKey => this[Key.Escape];
         public ButtonControl enterKey => this[Key.Enter];
-        public ButtonControl spaceKey => this[Key.Space];
         public ButtonControl upArrowKey => this[Key.UpArrow];
         public ButtonControl downArrowKey => this[Key.DownArrow];
         public ButtonControl leftArrowKey => this[Key.LeftArrow];
@@ -86,14 +80,12 @@ namespace UnityEngine.InputSystem
             {
                 case "escape": case "esc": return Key.Escape;
                 case "enter": case "return": return Key.Enter;
-                case "space": return Key.Space;
                 case "up": return Key.UpArrow;
                 case "down": return Key.DownArrow;
                 case "left": return Key.LeftArrow;
                 case "right": return Key.RightArrow;
-                case "tab": return Key.Tab;
             }
-            if (name.Length == 1 && char.IsDigit(name[0])) return name[0] == '0' ? Key.Digit0 : Key.Digit1 + (name[0] - '1');
+            if (name.Length == 1 && name[0] is >= '1' and <= '9') return Key.Digit1 + (name[0] - '1');
             if (name.Length == 1 && char.IsLetter(name[0])) return Key.A + (char.ToUpperInvariant(name[0]) - 'A');
             return null;
         }
@@ -104,7 +96,6 @@ namespace UnityEngine.InputSystem
     {
         public static Pointer current => Mouse.current;
         public Vector2Control position { get; } = new Vector2Control();
-        public Vector2Control delta { get; } = new Vector2Control();
         public ButtonControl press { get; } = NewButton();
     }
 
@@ -112,10 +103,7 @@ namespace UnityEngine.InputSystem
     {
         public static new Mouse current { get; } = new Mouse();
         public ButtonControl leftButton => press;
-        public ButtonControl rightButton { get; } = NewButton();
-        public Vector2Control scroll { get; } = new Vector2Control();
         public void WarpCursorPosition(Vector2 position) => this.position.value = position;
-        internal void MoveTo(Vector2 p) { delta.value = p - position.value; position.value = p; }
         internal void QueueClick() { queued.Add((press, true)); queued.Add((press, false)); }
     }
 }

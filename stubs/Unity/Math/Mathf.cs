@@ -1,4 +1,4 @@
-// Stand-in for Unity (UnityEngine.Mathf, Random, AnimationCurve, Keyframe): written from the game's calls.
+// Stand-in for Unity (UnityEngine.Mathf, Random, AnimationCurve): written from the game's calls.
 using System;
 
 namespace UnityEngine
@@ -11,7 +11,6 @@ namespace UnityEngine
         public static float Sin(float f) => MathF.Sin(f);
         public static float Cos(float f) => MathF.Cos(f);
         public static float Tan(float f) => MathF.Tan(f);
-        public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float Sqrt(float f) => MathF.Sqrt(f);
         public static float Exp(float f) => MathF.Exp(f);
         public static float Log(float f) => MathF.Log(f);
@@ -83,37 +82,11 @@ namespace UnityEngine
         public static float Range(float min, float max) => min + (max - min) * value;
     }
 
-    public struct Keyframe
-    {
-        public float time, value, inTangent, outTangent;
-        public Keyframe(float time, float value, float inTangent, float outTangent)
-        {
-            this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent;
-        }
-    }
-
+    // The game's only curve is a straight line between two keys.
     public class AnimationCurve
     {
-        public Keyframe[] keys;
-        public AnimationCurve(params Keyframe[] keys) => this.keys = keys;
-        public static AnimationCurve Linear(float t0, float v0, float t1, float v1)
-        {
-            float s = (v1 - v0) / (t1 - t0);
-            return new AnimationCurve(new Keyframe(t0, v0, s, s), new Keyframe(t1, v1, s, s));
-        }
-        public float Evaluate(float t)
-        {
-            if (keys.Length == 0) return 0;
-            if (t <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-            {
-                Keyframe a = keys[i - 1], b = keys[i];
-                if (t >= b.time) continue;
-                float d = b.time - a.time, s = (t - a.time) / d, s2 = s * s, s3 = s2 * s;
-                return (2 * s3 - 3 * s2 + 1) * a.value + (s3 - 2 * s2 + s) * d * a.outTangent
-                     + (3 * s2 - 2 * s3) * b.value + (s3 - s2) * d * b.inTangent;
-            }
-            return keys[keys.Length - 1].value;
-        }
+        float t0, v0, t1, v1;
+        public static AnimationCurve Linear(float t0, float v0, float t1, float v1) => new AnimationCurve { t0 = t0, v0 = v0, t1 = t1, v1 = v1 };
+        public float Evaluate(float t) => v0 + (v1 - v0) * Mathf.InverseLerp(t0, t1, t);
     }
 }

@@ -63,21 +63,10 @@ namespace UnityEngine
             return m;
         }
         void Column(int c, Vector3 v) { this[0, c] = v.x; this[1, c] = v.y; this[2, c] = v.z; }
-        public static Matrix4x4 Perspective(float fov, float aspect, float n, float f)
-        {
-            float c = 1 / MathF.Tan(fov * Mathf.Deg2Rad / 2);
-            return new Matrix4x4 { m00 = c / aspect, m11 = c, m22 = (f + n) / (n - f), m23 = 2 * f * n / (n - f), m32 = -1 };
-        }
-        public static Matrix4x4 Ortho(float l, float r, float b, float t, float n, float f) => new Matrix4x4
-        {
-            m00 = 2 / (r - l), m03 = -(r + l) / (r - l), m11 = 2 / (t - b), m13 = -(t + b) / (t - b),
-            m22 = -2 / (f - n), m23 = -(f + n) / (f - n), m33 = 1
-        };
         Vector3 Mul(Vector3 v, float w) => new Vector3(
             m00 * v.x + m01 * v.y + m02 * v.z + m03 * w, m10 * v.x + m11 * v.y + m12 * v.z + m13 * w, m20 * v.x + m21 * v.y + m22 * v.z + m23 * w);
         public Vector3 MultiplyPoint3x4(Vector3 v) => Mul(v, 1);
         public Vector3 MultiplyVector(Vector3 v) => Mul(v, 0);
-        public Vector3 MultiplyPoint(Vector3 v) => Mul(v, 1) / (m30 * v.x + m31 * v.y + m32 * v.z + m33);
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
             var m = new Matrix4x4();

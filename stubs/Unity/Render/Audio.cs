@@ -5,13 +5,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public class AudioClip : Object
-    {
-        public float length { get; set; }
-        public int frequency { get; set; } = 44100;
-        public int channels { get; set; } = 2;
-        public int samples => (int)(length * frequency);
-    }
+    public class AudioClip : Object { }
 
     public class AudioListener : Behaviour
     {
@@ -33,7 +27,7 @@ namespace UnityEngine
         public float time { get; set; }
         public bool isPlaying => playing || oneShots > 0f;
 
-        static float Length(AudioClip c) => c.length > 0f ? c.length : 1f;
+        const float Clip = 1f; // the length of every clip: the art is missing, clips are blank
 
         void Announce(AudioClip c, float scale, bool looped) => Console.Out.WriteLine(
             $"[audio] {name}: {c.name} vol={(vol * scale * AudioListener.volume).ToString("0.00", CultureInfo.InvariantCulture)}{(looped ? " loop" : "")}");
@@ -41,14 +35,14 @@ namespace UnityEngine
         public void Play()
         {
             if (!clip) return;
-            if (playing || time >= Length(clip)) time = 0f;
+            if (playing || time >= Clip) time = 0f;
             playing = true;
             Announce(clip, 1f, loop);
         }
         public void PlayOneShot(AudioClip c, float volumeScale = 1f)
         {
             if (!c) return;
-            oneShots = Mathf.Max(oneShots, Length(c));
+            oneShots = Clip;
             Announce(c, volumeScale, false);
         }
         public void Stop() { playing = false; time = 0f; oneShots = 0f; }
@@ -63,8 +57,8 @@ namespace UnityEngine
             if (!playing) return;
             if (!clip) { Stop(); return; }
             time += dt;
-            if (time < Length(clip)) return;
-            if (loop) time %= Length(clip);
+            if (time < Clip) return;
+            if (loop) time %= Clip;
             else { playing = false; time = 0f; }
         }
     }

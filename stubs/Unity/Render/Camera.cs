@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     public class Camera : Behaviour
     {
@@ -17,7 +17,7 @@ namespace UnityEngine
         float aspectSet = -1f;
 
         public static Camera[] allCameras => FindObjectsByType<Camera>(FindObjectsSortMode.None);
-        public static Camera main => allCameras.FirstOrDefault(c => c.tag == "MainCamera");
+        public static Camera main => allCameras.FirstOrDefault(c => c.gameObject.tag == "MainCamera");
 
         public Rect pixelRect
         {
@@ -27,11 +27,7 @@ namespace UnityEngine
                 return new Rect(rect.x * w, rect.y * h, rect.width * w, rect.height * h);
             }
         }
-        public int pixelWidth => (int)pixelRect.width;
-        public int pixelHeight => (int)pixelRect.height;
         public float aspect { get => aspectSet > 0f ? aspectSet : pixelRect.width / Mathf.Max(1f, pixelRect.height); set => aspectSet = value; }
-        public void ResetAspect() => aspectSet = -1f;
-        public void Render() { }
 
         float HalfHeight(float z) => orthographic ? orthographicSize : z * Mathf.Tan(fieldOfView * .5f * Mathf.Deg2Rad);
 

@@ -6,12 +6,12 @@ using System.Linq;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace UnityEngine
 {
-    public enum SpriteDrawMode { Simple, Sliced, Tiled }
+    public enum SpriteDrawMode { Simple, Sliced }
 
     public class Renderer : Component
     {
@@ -69,7 +69,6 @@ namespace UnityEngine
         public Vector2[] uv { get => (Vector2[])uvs.Clone(); set => uvs = (Vector2[])value.Clone(); }
         public Color[] colors { get => (Color[])cols.Clone(); set => cols = (Color[])value.Clone(); }
         public int[] triangles { get => (int[])tris.Clone(); set => tris = (int[])value.Clone(); }
-        public int vertexCount => verts.Length;
         public Bounds bounds { get; set; }
         public void SetTriangles(IList<int> triangles, int submesh) => tris = triangles.ToArray();
         public void Clear() { verts = Array.Empty<Vector3>(); uvs = Array.Empty<Vector2>(); cols = Array.Empty<Color>(); tris = Array.Empty<int>(); }
@@ -89,23 +88,21 @@ namespace UnityEngine
         public void Emit(int count) { }
     }
 
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorControllerParameterType { Trigger = 9 }
     public class AnimatorControllerParameter { public string name; public AnimatorControllerParameterType type; }
-    public class RuntimeAnimatorController : Object { public AnimatorControllerParameter[] parameters = Array.Empty<AnimatorControllerParameter>(); }
+    public class RuntimeAnimatorController : Object { }
 
     public class Animator : Behaviour
     {
-        Dictionary<string, object> values = new Dictionary<string, object>();
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public AnimatorControllerParameter[] parameters => runtimeAnimatorController ? runtimeAnimatorController.parameters : Array.Empty<AnimatorControllerParameter>();
-        public void SetTrigger(string name) => values[name] = true;
-        public bool GetBool(string name) => values.TryGetValue(name, out var v) && v is true;
+        public RuntimeAnimatorController runtimeAnimatorController { get; }
+        public AnimatorControllerParameter[] parameters => Array.Empty<AnimatorControllerParameter>();
+        public void SetTrigger(string name) { }
     }
 }
 
 namespace UnityEngine.U2D
 {
-    public enum ShapeTangentMode { Linear, Continuous, Broken }
+    public enum ShapeTangentMode { Linear, Continuous }
 
     [Serializable]
     public class SplineControlPoint

@@ -8,10 +8,10 @@ using System.Text;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Clamp = 1 }
     public enum SpriteMeshType { FullRect, Tight }
 
     public class Texture : Object
@@ -27,7 +27,6 @@ namespace UnityEngine
         static Texture2D white;
         Color32[] pixels;
         public TextureFormat format { get; }
-        public Texture2D() : this(1, 1) { }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
@@ -41,11 +40,7 @@ namespace UnityEngine
             Array.Fill(t.pixels, new Color32(v, v, v, 255));
             return t;
         }
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
-        public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, pixels, pixels.Length);
-        public void SetPixels(Color[] colors) { for (int i = 0; i < pixels.Length; i++) pixels[i] = colors[i]; }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
@@ -59,16 +54,9 @@ namespace UnityEngine
     public class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
-        bool created;
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format = RenderTextureFormat.Default)
-        {
-            this.width = width; this.height = height; this.depth = depth; this.format = format;
-        }
-        public bool Create() => created = true;
-        public void Release() => created = false;
-        public bool IsCreated() => created;
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; }
+        public void Create() { }
+        public void Release() { }
     }
 
     public sealed class Sprite : Object
@@ -76,23 +64,16 @@ namespace UnityEngine
         Vector2 pivotNormal = new Vector2(.5f, .5f);
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; } = new Rect(0, 0, 100, 100);
-        public Rect textureRect => rect;
         public float pixelsPerUnit { get; private set; } = 100f;
-        public Vector4 border { get; private set; }
-        public Vector2 pivot => new Vector2(pivotNormal.x * rect.width, pivotNormal.y * rect.height);
         public Bounds bounds => new Bounds(
             new Vector3((.5f - pivotNormal.x) * rect.width, (.5f - pivotNormal.y) * rect.height, 0f) / pixelsPerUnit,
             new Vector3(rect.width, rect.height, 0f) / pixelsPerUnit);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0,
             SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default) =>
-            new Sprite { texture = texture, rect = rect, pivotNormal = pivot, pixelsPerUnit = pixelsPerUnit, border = border };
+            new Sprite { texture = texture, rect = rect, pivotNormal = pivot, pixelsPerUnit = pixelsPerUnit };
     }
 
-    public class Font : Object
-    {
-        public Font() { }
-        public Font(string name) => this.name = name;
-    }
+    public class Font : Object { }
 
     public static class GL
     {
@@ -176,7 +157,7 @@ namespace UnityEngine.Sprites
     {
         public static Vector4 GetOuterUV(Sprite s)
         {
-            var t = s.texture; var r = s.textureRect;
+            var t = s.texture; var r = s.rect;
             return t ? new Vector4(r.xMin / t.width, r.yMin / t.height, r.xMax / t.width, r.yMax / t.height) : new Vector4(0, 0, 1, 1);
         }
     }
@@ -186,7 +167,7 @@ namespace UnityEngine.Rendering
 {
     public abstract class RenderPipeline
     {
-        public static void SubmitRenderRequest<RequestData>(Camera camera, RequestData data) => camera.Render();
+        public static void SubmitRenderRequest<RequestData>(Camera camera, RequestData data) { }
     }
 }
 

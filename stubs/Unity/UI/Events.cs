@@ -25,8 +25,6 @@ namespace UnityEngine.Events
     {
         List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => calls.Remove(call);
-        public void RemoveAllListeners() => calls.Clear();
         public void Invoke(T0 arg0) { foreach (var c in calls.ToArray()) c(arg0); }
     }
 }
@@ -35,24 +33,20 @@ namespace UnityEngine.EventSystems
 {
     public enum MoveDirection { Left, Up, Right, Down, None }
 
-    public interface IEventSystemHandler { }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
-    public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
-    public interface IMoveHandler : IEventSystemHandler { void OnMove(AxisEventData eventData); }
+    public interface IPointerEnterHandler { void OnPointerEnter(PointerEventData eventData); }
+    public interface IPointerExitHandler { void OnPointerExit(PointerEventData eventData); }
+    public interface IPointerDownHandler { void OnPointerDown(PointerEventData eventData); }
+    public interface IPointerUpHandler { void OnPointerUp(PointerEventData eventData); }
+    public interface IPointerClickHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface ISelectHandler { void OnSelect(BaseEventData eventData); }
+    public interface IDeselectHandler { void OnDeselect(BaseEventData eventData); }
+    public interface ISubmitHandler { void OnSubmit(BaseEventData eventData); }
+    public interface IMoveHandler { void OnMove(AxisEventData eventData); }
 
     public abstract class UIBehaviour : MonoBehaviour
     {
-        protected virtual void Awake() { }
         protected virtual void OnEnable() { }
-        protected virtual void Start() { }
         protected virtual void OnDisable() { }
-        protected virtual void OnDestroy() { }
         public virtual bool IsActive() => isActiveAndEnabled;
     }
 
@@ -65,10 +59,9 @@ namespace UnityEngine.EventSystems
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left, Right, Middle }
+        public enum InputButton { Left }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public Vector2 position { get; set; }
-        public Vector2 pressPosition { get; set; }
         public InputButton button { get; set; }
         public GameObject pointerEnter { get; set; }
         public GameObject pointerPress { get; set; }
@@ -86,8 +79,6 @@ namespace UnityEngine.EventSystems
     public struct RaycastResult
     {
         public GameObject gameObject;
-        public BaseRaycaster module;
-        public Vector2 screenPosition;
     }
 
     public static class ExecuteEvents
@@ -105,7 +96,7 @@ namespace UnityEngine.EventSystems
 
         static List<T> Handlers<T>(GameObject target) => target ? target.GetComponents<T>().Where(h => !(h is Behaviour b) || b.isActiveAndEnabled).ToList() : new List<T>();
 
-        public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
+        public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor)
         {
             var handlers = Handlers<T>(target);
             foreach (var h in handlers)
@@ -113,22 +104,20 @@ namespace UnityEngine.EventSystems
             return handlers.Count > 0;
         }
 
-        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
+        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction)
         {
             for (var t = root ? root.transform : null; t != null; t = t.parent)
                 if (Execute(t.gameObject, eventData, callbackFunction)) return t.gameObject;
             return null;
         }
 
-        public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
+        public static GameObject GetEventHandler<T>(GameObject root)
         {
             for (var t = root ? root.transform : null; t != null; t = t.parent)
                 if (Handlers<T>(t.gameObject).Count > 0) return t.gameObject;
             return null;
         }
     }
-
-    public abstract class BaseRaycaster : UIBehaviour { }
 
     [RequireComponent(typeof(EventSystem))]
     public abstract class BaseInputModule : UIBehaviour
@@ -167,8 +156,7 @@ namespace UnityEngine.EventSystems
             alreadySelecting = false;
         }
 
-        public bool IsPointerOverGameObject() => IsPointerOverGameObject(-1);
-        public bool IsPointerOverGameObject(int pointerId) => currentInputModule is BaseInputModule m && m.IsPointerOverGameObject(pointerId);
+        public bool IsPointerOverGameObject() => currentInputModule is BaseInputModule m && m.IsPointerOverGameObject(-1);
         public void RaycastAll(PointerEventData eventDataCurrentPosition, List<RaycastResult> raycastResults) => UiWorld.Raycast(eventDataCurrentPosition.position, raycastResults);
     }
 }
@@ -202,14 +190,12 @@ namespace UnityEngine.InputSystem.UI
             pointer ??= new PointerEventData(es);
             var pos = mouse.position.ReadValue();
             pointer.position = pos;
-            pointer.button = PointerEventData.InputButton.Left;
             UiWorld.Raycast(pos, hits);
             pointer.pointerCurrentRaycast = hits.Count > 0 ? hits[0] : default;
             var over = pointer.pointerCurrentRaycast.gameObject;
             Hover(over);
             if (mouse.leftButton.wasPressedThisFrame)
             {
-                pointer.pressPosition = pos;
                 pointer.eligibleForClick = true;
                 if (ExecuteEvents.GetEventHandler<ISelectHandler>(over) != es.currentSelectedGameObject) es.SetSelectedGameObject(null, pointer);
                 var pressed = ExecuteEvents.ExecuteHierarchy(over, pointer, ExecuteEvents.pointerDownHandler);

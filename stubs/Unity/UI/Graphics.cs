@@ -6,7 +6,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public enum CanvasUpdate { Prelayout, Layout, PostLayout, PreRender, LatePreRender, MaxUpdateValue }
+    public enum CanvasUpdate { PreRender }
 
     [RequireComponent(typeof(RectTransform), typeof(CanvasRenderer))]
     public abstract class Graphic : UIBehaviour
@@ -22,41 +22,32 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => (RectTransform)transform;
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
         public virtual void SetVerticesDirty() { }
-        internal virtual float Preferred(int axis) => 0;
+        internal virtual float PreferredHeight => 0;
 
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) =>
             canvasRenderer.Fade(targetColor, duration, ignoreTimeScale, useAlpha);
 
         public virtual void Rebuild(CanvasUpdate update)
         {
-            if (update != CanvasUpdate.PreRender) return;
             var vh = new VertexHelper();
-            OnPopulateMesh(vh);
+            var r = rectTransform.rect; Color32 c = color;
+            vh.AddVert(new Vector3(r.xMin, r.yMin), c, new Vector2(0, 0));
+            vh.AddVert(new Vector3(r.xMin, r.yMax), c, new Vector2(0, 1));
+            vh.AddVert(new Vector3(r.xMax, r.yMax), c, new Vector2(1, 1));
+            vh.AddVert(new Vector3(r.xMax, r.yMin), c, new Vector2(1, 0));
+            vh.AddTriangle(0, 1, 2); vh.AddTriangle(2, 3, 0);
             foreach (var effect in GetComponents<BaseMeshEffect>()) if (effect.enabled) effect.ModifyMesh(vh);
             var mesh = canvasRenderer.GetMesh();
             if (!mesh) mesh = new Mesh();
             vh.FillMesh(mesh);
             canvasRenderer.SetMesh(mesh);
         }
-
-        protected virtual void OnPopulateMesh(VertexHelper vh)
-        {
-            var r = rectTransform.rect; Color32 c = color;
-            vh.Clear();
-            vh.AddVert(new Vector3(r.xMin, r.yMin), c, new Vector2(0, 0));
-            vh.AddVert(new Vector3(r.xMin, r.yMax), c, new Vector2(0, 1));
-            vh.AddVert(new Vector3(r.xMax, r.yMax), c, new Vector2(1, 1));
-            vh.AddVert(new Vector3(r.xMax, r.yMin), c, new Vector2(1, 0));
-            vh.AddTriangle(0, 1, 2); vh.AddTriangle(2, 3, 0);
-        }
     }
 
-    public abstract class MaskableGraphic : Graphic { }
-
-    public class Image : MaskableGraphic
+    public class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+        public enum Type { Sliced = 1, Filled }
+        public enum FillMethod { Vertical, Radial360 }
         float m_FillAmount = 1;
         public Sprite sprite { get; set; }
         public Type type { get; set; }
@@ -66,13 +57,13 @@ namespace UnityEngine.UI
         public override Texture mainTexture => sprite ? sprite.texture : base.mainTexture;
     }
 
-    public class RawImage : MaskableGraphic
+    public class RawImage : Graphic
     {
         public Texture texture { get; set; }
         public override Texture mainTexture => texture ? texture : base.mainTexture;
     }
 
-    public class Text : MaskableGraphic
+    public class Text : Graphic
     {
         [SerializeField] string m_Text = "";
         public virtual string text { get => m_Text; set => m_Text = value ?? ""; }
@@ -84,9 +75,8 @@ namespace UnityEngine.UI
         public bool supportRichText { get; set; } = true;
         public float lineSpacing { get; set; } = 1;
         public float preferredWidth => TextSize.Width(m_Text, fontSize, supportRichText);
-        public float preferredHeight => TextSize.Height(m_Text, fontSize, lineSpacing,
-            horizontalOverflow == HorizontalWrapMode.Wrap ? rectTransform.rect.width : 0, supportRichText);
-        internal override float Preferred(int axis) => axis == 0 ? preferredWidth : preferredHeight;
+        public float preferredHeight => TextSize.Height(m_Text, fontSize, lineSpacing, rectTransform.rect.width, supportRichText);
+        internal override float PreferredHeight => preferredHeight;
     }
 
     // There are no fonts: a character is taken as 0.55 em wide and a line as 1.2 em high.
@@ -126,7 +116,6 @@ namespace UnityEngine.UI
         readonly List<UIVertex> verts = new List<UIVertex>();
         readonly List<int> indices = new List<int>();
         public void Clear() { verts.Clear(); indices.Clear(); }
-        public void AddVert(UIVertex v) => verts.Add(v);
         public void AddVert(Vector3 position, Color32 color, Vector2 uv0) => verts.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
         public void AddTriangle(int a, int b, int c) { indices.Add(a); indices.Add(b); indices.Add(c); }
         public void GetUIVertexStream(List<UIVertex> stream) { stream.Clear(); foreach (var i in indices) stream.Add(verts[i]); }
@@ -152,7 +141,6 @@ namespace UnityEngine.UI
     {
         public Color effectColor { get; set; } = new Color(0, 0, 0, .5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1, -1);
-        public bool useGraphicAlpha { get; set; } = true;
         public override void ModifyMesh(VertexHelper vh) { }
     }
 
@@ -161,34 +149,29 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ScaleWithScreenSize = 1 }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
         public float matchWidthOrHeight { get; set; }
-        public float scaleFactor { get; set; } = 1;
-        internal float Factor => uiScaleMode != ScaleMode.ScaleWithScreenSize ? scaleFactor
+        internal float Factor => uiScaleMode != ScaleMode.ScaleWithScreenSize ? 1
             : MathF.Pow(2, Mathf.Lerp(MathF.Log2(Screen.width / referenceResolution.x), MathF.Log2(Screen.height / referenceResolution.y), matchWidthOrHeight));
     }
 
     [RequireComponent(typeof(Canvas))]
-    public class GraphicRaycaster : BaseRaycaster { }
+    public class GraphicRaycaster : UIBehaviour { }
 
     public class ContentSizeFitter : UIBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit { get; set; }
+        public enum FitMode { Unconstrained, PreferredSize }
         public FitMode verticalFit { get; set; }
 
         internal void Fit()
         {
+            if (verticalFit == FitMode.Unconstrained) return;
             var rt = (RectTransform)transform;
             var g = GetComponent<Graphic>();
-            var parent = rt.parent is RectTransform p ? p.rect.size : Vector2.zero;
-            float Size(FitMode m, int axis) => m == FitMode.PreferredSize && g ? g.Preferred(axis) : 0;
-            if (horizontalFit != FitMode.Unconstrained)
-                rt.sizeDelta = new Vector2(Size(horizontalFit, 0) - parent.x * (rt.anchorMax.x - rt.anchorMin.x), rt.sizeDelta.y);
-            if (verticalFit != FitMode.Unconstrained)
-                rt.sizeDelta = new Vector2(rt.sizeDelta.x, Size(verticalFit, 1) - parent.y * (rt.anchorMax.y - rt.anchorMin.y));
+            float parent = rt.parent is RectTransform p ? p.rect.height : 0;
+            rt.sizeDelta = new Vector2(rt.sizeDelta.x, (g ? g.PreferredHeight : 0) - parent * (rt.anchorMax.y - rt.anchorMin.y));
         }
     }
 }

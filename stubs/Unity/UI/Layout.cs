@@ -4,10 +4,10 @@ using UnityEngine.UI;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
+    public enum RenderMode { ScreenSpaceOverlay, WorldSpace }
+    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter, MiddleRight, LowerRight }
+    public enum HorizontalWrapMode { Wrap }
+    public enum VerticalWrapMode { Overflow }
 
     public struct UIVertex
     {
@@ -110,7 +110,6 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
         public Camera worldCamera { get; set; }
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
         public float scaleFactor => GetComponent<CanvasScaler>() is CanvasScaler s && s.enabled ? s.Factor : 1f;
@@ -123,19 +122,14 @@ namespace UnityEngine
         public float alpha { get => m_Alpha; set => m_Alpha = Mathf.Clamp01(value); }
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
 
-        internal static (float alpha, bool interactable, bool blocks) Of(Transform t)
+        internal static (float alpha, bool interactable) Of(Transform t)
         {
-            float a = 1; bool i = true, b = true;
+            float a = 1; bool i = true;
             for (; t != null; t = t.parent)
                 foreach (var g in t.GetComponents<CanvasGroup>())
-                    if (g.enabled)
-                    {
-                        a *= g.alpha; i &= g.interactable; b &= g.blocksRaycasts;
-                        if (g.ignoreParentGroups) return (a, i, b);
-                    }
-            return (a, i, b);
+                    if (g.enabled) { a *= g.alpha; i &= g.interactable; }
+            return (a, i);
         }
     }
 

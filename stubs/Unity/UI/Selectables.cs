@@ -11,36 +11,32 @@ namespace UnityEngine.UI
     {
         public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
         public float colorMultiplier, fadeDuration;
-        public static ColorBlock defaultColorBlock => new ColorBlock
-        {
-            normalColor = Color.white, highlightedColor = new Color(.96f, .96f, .96f), pressedColor = new Color(.784f, .784f, .784f),
-            selectedColor = new Color(.96f, .96f, .96f), disabledColor = new Color(.784f, .784f, .784f, .5f), colorMultiplier = 1, fadeDuration = .1f
-        };
     }
 
     [Serializable]
     public struct Navigation
     {
-        [Flags] public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        public enum Mode { Automatic = 3, Explicit }
         public Mode mode { get; set; }
         public Selectable selectOnUp { get; set; }
         public Selectable selectOnDown { get; set; }
         public Selectable selectOnLeft { get; set; }
         public Selectable selectOnRight { get; set; }
-        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
     public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
         protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
 
         [SerializeField] bool m_Interactable = true;
         [SerializeField] Graphic m_TargetGraphic;
-        [SerializeField] ColorBlock m_Colors = ColorBlock.defaultColorBlock;
+        [SerializeField] ColorBlock m_Colors = new ColorBlock
+        {
+            normalColor = Color.white, highlightedColor = new Color(.96f, .96f, .96f), pressedColor = new Color(.784f, .784f, .784f),
+            selectedColor = new Color(.96f, .96f, .96f), disabledColor = new Color(.784f, .784f, .784f, .5f), colorMultiplier = 1, fadeDuration = .1f
+        };
         [NonSerialized] bool isPointerInside, isPointerDown, hasSelection, lastInteractable;
-        public Navigation navigation { get; set; } = Navigation.defaultNavigation;
-        public Transition transition { get; set; } = Transition.ColorTint;
+        public Navigation navigation { get; set; } = new Navigation { mode = Navigation.Mode.Automatic };
 
         public bool interactable
         {
@@ -60,7 +56,7 @@ namespace UnityEngine.UI
         protected SelectionState currentSelectionState => !IsInteractable() ? SelectionState.Disabled : isPointerDown ? SelectionState.Pressed
             : hasSelection ? SelectionState.Selected : isPointerInside ? SelectionState.Highlighted : SelectionState.Normal;
 
-        protected override void Awake() { if (!m_TargetGraphic) m_TargetGraphic = GetComponent<Graphic>(); }
+        void Awake() { if (!m_TargetGraphic) m_TargetGraphic = GetComponent<Graphic>(); }
         protected override void OnEnable()
         {
             UiWorld.selectables.Add(this);
@@ -73,7 +69,7 @@ namespace UnityEngine.UI
         {
             UiWorld.selectables.Remove(this);
             isPointerInside = isPointerDown = hasSelection = false;
-            if (transition == Transition.ColorTint && m_TargetGraphic) m_TargetGraphic.CrossFadeColor(Color.white, 0, true, true);
+            if (m_TargetGraphic) m_TargetGraphic.CrossFadeColor(Color.white, 0, true, true);
         }
 
         // A CanvasGroup above may change interactability at any time: the UI loop checks it every frame.
@@ -88,7 +84,7 @@ namespace UnityEngine.UI
 
         protected virtual void DoStateTransition(SelectionState state, bool instant)
         {
-            if (!gameObject.activeInHierarchy || transition != Transition.ColorTint || !m_TargetGraphic) return;
+            if (!gameObject.activeInHierarchy || !m_TargetGraphic) return;
             var c = state == SelectionState.Highlighted ? m_Colors.highlightedColor : state == SelectionState.Pressed ? m_Colors.pressedColor
                 : state == SelectionState.Selected ? m_Colors.selectedColor : state == SelectionState.Disabled ? m_Colors.disabledColor : m_Colors.normalColor;
             m_TargetGraphic.CrossFadeColor(c * m_Colors.colorMultiplier, instant ? 0 : m_Colors.fadeDuration, true, true);
@@ -96,17 +92,11 @@ namespace UnityEngine.UI
 
         public virtual void OnPointerDown(PointerEventData eventData)
         {
-            if (eventData.button != PointerEventData.InputButton.Left) return;
-            if (IsInteractable() && navigation.mode != Navigation.Mode.None && EventSystem.current) EventSystem.current.SetSelectedGameObject(gameObject, eventData);
+            if (IsInteractable() && EventSystem.current) EventSystem.current.SetSelectedGameObject(gameObject, eventData);
             isPointerDown = true;
             Evaluate();
         }
-        public virtual void OnPointerUp(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left) return;
-            isPointerDown = false;
-            Evaluate();
-        }
+        public virtual void OnPointerUp(PointerEventData eventData) { isPointerDown = false; Evaluate(); }
         public virtual void OnPointerEnter(PointerEventData eventData) { isPointerInside = true; Evaluate(); }
         public virtual void OnPointerExit(PointerEventData eventData) { isPointerInside = false; Evaluate(); }
         public virtual void OnSelect(BaseEventData eventData) { hasSelection = true; Evaluate(); }
@@ -119,12 +109,11 @@ namespace UnityEngine.UI
             if (next && next.IsActive()) eventData.selectedObject = next.gameObject;
         }
 
-        Selectable Find(Navigation.Mode axis, Selectable explicitTarget, Vector3 dir) => navigation.mode == Navigation.Mode.Explicit ? explicitTarget
-            : (navigation.mode & axis) != 0 ? FindSelectable(transform.rotation * dir) : null;
-        public virtual Selectable FindSelectableOnLeft() => Find(Navigation.Mode.Horizontal, navigation.selectOnLeft, -Vector3.right);
-        public virtual Selectable FindSelectableOnRight() => Find(Navigation.Mode.Horizontal, navigation.selectOnRight, Vector3.right);
-        public virtual Selectable FindSelectableOnUp() => Find(Navigation.Mode.Vertical, navigation.selectOnUp, Vector3.up);
-        public virtual Selectable FindSelectableOnDown() => Find(Navigation.Mode.Vertical, navigation.selectOnDown, Vector3.down);
+        Selectable Find(Selectable explicitTarget, Vector3 dir) => navigation.mode == Navigation.Mode.Explicit ? explicitTarget : FindSelectable(transform.rotation * dir);
+        public virtual Selectable FindSelectableOnLeft() => Find(navigation.selectOnLeft, -Vector3.right);
+        public virtual Selectable FindSelectableOnRight() => Find(navigation.selectOnRight, Vector3.right);
+        public Selectable FindSelectableOnUp() => Find(navigation.selectOnUp, Vector3.up);
+        public Selectable FindSelectableOnDown() => Find(navigation.selectOnDown, Vector3.down);
 
         // Automatic navigation: the interactable selectable whose centre lies most nearly ahead and closest.
         public Selectable FindSelectable(Vector3 dir)
@@ -132,7 +121,7 @@ namespace UnityEngine.UI
             Selectable best = null; float bestScore = 0; var from = Centre(this);
             foreach (var s in UiWorld.selectables)
             {
-                if (s == this || !s.IsInteractable() || s.navigation.mode == Navigation.Mode.None) continue;
+                if (s == this || !s.IsInteractable()) continue;
                 var d = Centre(s) - from; float along = Vector3.Dot(dir, d);
                 if (along <= 0) continue;
                 float score = along / d.sqrMagnitude;
@@ -150,7 +139,7 @@ namespace UnityEngine.UI
         public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
 
         void Press() { if (IsActive() && IsInteractable()) m_OnClick.Invoke(); }
-        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) Press(); }
+        public virtual void OnPointerClick(PointerEventData eventData) => Press();
         public virtual void OnSubmit(BaseEventData eventData)
         {
             Press();
@@ -167,35 +156,26 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public enum Direction { LeftToRight }
         [Serializable] public class SliderEvent : UnityEvent<float> { }
         [SerializeField] float m_Value, m_MinValue, m_MaxValue = 1;
-        [SerializeField] bool m_WholeNumbers;
         [SerializeField] RectTransform m_FillRect, m_HandleRect;
-        [SerializeField] Direction m_Direction;
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
         public RectTransform fillRect { get => m_FillRect; set { m_FillRect = value; UpdateVisuals(); } }
         public RectTransform handleRect { get => m_HandleRect; set { m_HandleRect = value; UpdateVisuals(); } }
-        public Direction direction { get => m_Direction; set { m_Direction = value; UpdateVisuals(); } }
+        public Direction direction { get; set; }
         public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value, true); UpdateVisuals(); } }
         public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value, true); UpdateVisuals(); } }
-        public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value, true); UpdateVisuals(); } }
-        public virtual float value { get => m_WholeNumbers ? Mathf.Round(m_Value) : m_Value; set => Set(value, true); }
+        public virtual float value { get => m_Value; set => Set(value, true); }
         public float normalizedValue
         {
             get => Mathf.Approximately(m_MinValue, m_MaxValue) ? 0 : Mathf.InverseLerp(m_MinValue, m_MaxValue, value);
             set => this.value = Mathf.Lerp(m_MinValue, m_MaxValue, value);
         }
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
-
-        bool Horizontal => m_Direction < Direction.BottomToTop;
-        bool Reverse => m_Direction == Direction.RightToLeft || m_Direction == Direction.TopToBottom;
-        float Step => m_WholeNumbers ? 1 : (m_MaxValue - m_MinValue) * .1f;
 
         protected virtual void Set(float input, bool sendCallback)
         {
             float v = Mathf.Clamp(input, m_MinValue, m_MaxValue);
-            if (m_WholeNumbers) v = Mathf.Round(v);
             if (m_Value == v) return;
             m_Value = v;
             UpdateVisuals();
@@ -206,44 +186,35 @@ namespace UnityEngine.UI
 
         void UpdateVisuals()
         {
-            float n = Reverse ? 1 - normalizedValue : normalizedValue;
-            Vector2 On(Vector2 v, float f) => Horizontal ? new Vector2(f, v.y) : new Vector2(v.x, f);
-            if (m_FillRect)
-            {
-                m_FillRect.anchorMin = Reverse ? On(Vector2.zero, n) : Vector2.zero;
-                m_FillRect.anchorMax = Reverse ? Vector2.one : On(Vector2.one, n);
-            }
-            if (m_HandleRect) { m_HandleRect.anchorMin = On(Vector2.zero, n); m_HandleRect.anchorMax = On(Vector2.one, n); }
+            float n = normalizedValue;
+            if (m_FillRect) { m_FillRect.anchorMin = Vector2.zero; m_FillRect.anchorMax = new Vector2(n, 1); }
+            if (m_HandleRect) { m_HandleRect.anchorMin = new Vector2(n, 0); m_HandleRect.anchorMax = new Vector2(n, 1); }
         }
 
         // A press sets the value from where the pointer falls along the handle's (or the fill's) area.
         public override void OnPointerDown(PointerEventData eventData)
         {
             base.OnPointerDown(eventData);
-            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable()) return;
+            if (!IsActive() || !IsInteractable()) return;
             var area = (m_HandleRect ? m_HandleRect.parent : m_FillRect ? m_FillRect.parent : null) as RectTransform;
             if (area == null) return;
             RectTransformUtility.ScreenPointToLocalPointInRectangle(area, eventData.position, UiWorld.EventCamera(this), out var local);
             var r = area.rect;
-            float size = Horizontal ? r.width : r.height;
-            if (size <= 0) return;
-            float n = Mathf.Clamp01(((Horizontal ? local.x - r.x : local.y - r.y)) / size);
-            normalizedValue = Reverse ? 1 - n : n;
+            if (r.width <= 0) return;
+            normalizedValue = Mathf.Clamp01((local.x - r.x) / r.width);
         }
 
         public override void OnMove(AxisEventData eventData)
         {
             var d = eventData.moveDir;
-            bool along = d != MoveDirection.None && (d == MoveDirection.Left || d == MoveDirection.Right) == Horizontal;
+            bool along = d == MoveDirection.Left || d == MoveDirection.Right;
             var next = d == MoveDirection.Left ? FindSelectableOnLeft() : d == MoveDirection.Right ? FindSelectableOnRight()
                 : d == MoveDirection.Up ? FindSelectableOnUp() : FindSelectableOnDown();
             if (!along || !IsActive() || !IsInteractable() || next) { base.OnMove(eventData); return; }
-            Set(value + ((d == MoveDirection.Right || d == MoveDirection.Up) != Reverse ? Step : -Step), true);
+            float step = (m_MaxValue - m_MinValue) * .1f;
+            Set(value + (d == MoveDirection.Right ? step : -step), true);
         }
-        public override Selectable FindSelectableOnLeft() => Along(true) ? null : base.FindSelectableOnLeft();
-        public override Selectable FindSelectableOnRight() => Along(true) ? null : base.FindSelectableOnRight();
-        public override Selectable FindSelectableOnUp() => Along(false) ? null : base.FindSelectableOnUp();
-        public override Selectable FindSelectableOnDown() => Along(false) ? null : base.FindSelectableOnDown();
-        bool Along(bool horizontal) => navigation.mode == Navigation.Mode.Automatic && Horizontal == horizontal;
+        public override Selectable FindSelectableOnLeft() => navigation.mode == Navigation.Mode.Automatic ? null : base.FindSelectableOnLeft();
+        public override Selectable FindSelectableOnRight() => navigation.mode == Navigation.Mode.Automatic ? null : base.FindSelectableOnRight();
     }
 }

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using TMPro;
 using UnityEngine.EventSystems;
-using UnityEngine.StandIn;
 
 namespace UnityEngine.UI
 {
@@ -14,19 +13,11 @@ namespace UnityEngine.UI
         internal static readonly List<Selectable> selectables = new List<Selectable>();
         internal static readonly HashSet<CanvasRenderer> fading = new HashSet<CanvasRenderer>();
 
-        static UiWorld()
+        internal static void BeginFrame()
         {
-            Player.ScreenLines = Lines;
-            Player.LocateUi = Locate;
-            Player.FrameStart += () =>
-            {
-                foreach (var s in selectables.ToArray()) if (s) s.Recheck();
-                fading.RemoveWhere(r => !r || r.Step());
-            };
-            Player.FrameEnd += Layout;
+            foreach (var s in selectables.ToArray()) if (s) s.Recheck();
+            fading.RemoveWhere(r => !r || r.Step());
         }
-
-        [PlayerInit] static void Init() { }
 
         internal static void Layout()
         {
@@ -34,11 +25,11 @@ namespace UnityEngine.UI
             for (int i = fitters.Length - 1; i >= 0; i--) fitters[i].Fit();
         }
 
+        static Camera CameraOf(Canvas c) => c.renderMode == RenderMode.ScreenSpaceOverlay ? null : c.worldCamera ? c.worldCamera : Camera.main;
         internal static Camera EventCamera(Component c)
         {
             var all = c.gameObject.GetComponentsInParent<Canvas>(true);
-            var root = all.Length > 0 ? all[all.Length - 1] : null;
-            return !root || root.renderMode == RenderMode.ScreenSpaceOverlay ? null : root.worldCamera ? root.worldCamera : Camera.main;
+            return all.Length > 0 ? CameraOf(all[all.Length - 1]) : null;
         }
 
         // One visited object of an enabled canvas: its world matrix, rect, canvas, sorting and inherited CanvasGroup state.
@@ -72,7 +63,7 @@ namespace UnityEngine.UI
                 Visit(t, new Node
                 {
                     m = t.localToWorldMatrix, rect = t is RectTransform r ? r.rect : default, isRect = t is RectTransform, canvas = c, overlay = overlay,
-                    cam = overlay ? null : c.worldCamera ? c.worldCamera : Camera.main, sort = c.sortingOrder, alpha = 1, blocks = true
+                    cam = CameraOf(c), sort = c.sortingOrder, alpha = 1, blocks = true
                 }, list);
             }
             return list;
@@ -84,14 +75,9 @@ namespace UnityEngine.UI
             {
                 if (!c.enabled) return;
                 n.canvas = c;
-                if (c.overrideSorting) n.sort = c.sortingOrder;
             }
             foreach (var g in t.GetComponents<CanvasGroup>())
-                if (g.enabled)
-                {
-                    n.alpha = g.ignoreParentGroups ? g.alpha : n.alpha * g.alpha;
-                    n.blocks = (g.ignoreParentGroups || n.blocks) && g.blocksRaycasts;
-                }
+                if (g.enabled) { n.alpha *= g.alpha; n.blocks &= g.blocksRaycasts; }
             n.t = t;
             n.index = list.Count;
             list.Add(n);
@@ -111,17 +97,17 @@ namespace UnityEngine.UI
         internal static void Raycast(Vector2 p, List<RaycastResult> results)
         {
             results.Clear();
-            var hits = new List<(Node n, Graphic g, GraphicRaycaster rc)>();
+            var hits = new List<(Node n, Graphic g)>();
             foreach (var n in Walk())
             {
                 if (!n.blocks || !n.isRect) continue;
                 var rc = n.canvas.GetComponent<GraphicRaycaster>();
                 if (!rc || !rc.enabled) continue;
                 foreach (var g in n.t.GetComponents<Graphic>())
-                    if (g.enabled && g.raycastTarget && Inside(n.Corners, p)) hits.Add((n, g, rc));
+                    if (g.enabled && g.raycastTarget && Inside(n.Corners, p)) hits.Add((n, g));
             }
             results.AddRange(hits.OrderByDescending(h => h.n.overlay).ThenByDescending(h => h.n.sort).ThenByDescending(h => h.n.index)
-                .Select(h => new RaycastResult { gameObject = h.g.gameObject, module = h.rc, screenPosition = p }));
+                .Select(h => new RaycastResult { gameObject = h.g.gameObject }));
         }
 
         static bool Inside(Vector2[] q, Vector2 p)
@@ -153,7 +139,7 @@ namespace UnityEngine.UI
         }
 
         // Visible texts and buttons (and sliders), top to bottom then left to right; a button's caption is shown in its line.
-        static IEnumerable<string> Lines()
+        internal static IEnumerable<string> Lines()
         {
             Layout();
             var nodes = Walk();
@@ -183,7 +169,7 @@ namespace UnityEngine.UI
         }
 
         // The centre of the top-most on-screen object named so, or of a button captioned so (visible ones first).
-        static Vector2? Locate(string name)
+        internal static Vector2? Locate(string name)
         {
             foreach (var n in Walk().OrderByDescending(n => n.alpha > 0).ThenByDescending(n => n.overlay).ThenByDescending(n => n.sort).ThenByDescending(n => n.index))
             {
