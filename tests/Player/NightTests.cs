@@ -156,6 +156,14 @@ namespace Solnorel.Tests.Player
             Assert.True(r.Code == 0 && File.Exists(Path.Combine(dir, "passed.txt")), r.Err);
         }
 
+        [Fact] // Issue 9: -portrait-check, from Night01 with the tutorial won, waits for the win panel on night 2, reaches night 3, writes passed.txt and exits 0.
+        public void PortraitCheck_Passes()
+        {
+            var dir = Temp("portrait");
+            var r = PlayerRun.Start("wait 600", Won(0), Night(1), "-portrait-check", dir);
+            Assert.True(r.Code == 0 && File.Exists(Path.Combine(dir, "passed.txt")), r.Err);
+        }
+
         [Fact] // Issue 6: -ink-audit on Night01 played to its win writes the playthrough log, the state JSON and a blank 1920×1080 win PNG.
         public void InkAudit_WritesLogStateAndWinScreenshot()
         {

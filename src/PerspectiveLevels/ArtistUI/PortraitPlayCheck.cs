@@ -258,6 +258,7 @@ namespace Solnorel.PerspectiveLevels.ArtistUI
                 }
                 if (n < 2)
                 {
+                    while (hud.MenuTransitioning) yield return null;
                     hud.Next();
                     float deadline = Time.realtimeSinceStartup + 20f;
                     // Progress is detected by the active scene path, which must follow the Night
