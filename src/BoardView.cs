@@ -345,8 +345,9 @@ namespace Solnorel
 			RefreshMarkers();
 
 			// По пути поднимаем мост — одновременно с шагом.
-			if ((info.events & StepEvents.BridgeRaised) != 0 && info.raisedBridge >= 0 && Player != null)
-				StartCoroutine(RaiseBridgeLater(info.raisedBridge, Player.StepDuration(length) * bridgeRaiseAt));
+			// Without a player the step takes no time, so the bridge rises at once.
+			if ((info.events & StepEvents.BridgeRaised) != 0 && info.raisedBridge >= 0)
+				StartCoroutine(RaiseBridgeLater(info.raisedBridge, Player != null ? Player.StepDuration(length) * bridgeRaiseAt : 0f));
 
 			// Without a player the step finishes on the same frame, and arrival effects play at
 			// once.
@@ -393,9 +394,15 @@ namespace Solnorel
 		void StopAnimations()
 		{
 			// This stops every coroutine on this view, including a pending bridge raise, the intro
-			// wave and cell pops, so the instant state apply that usually follows leaves no
-			// half-done effect.
+			// wave and cell pops, and puts back the scales they were animating (floors pop around
+			// one, the wave's items grow to their stored scale), so the instant state apply that
+			// usually follows leaves no half-done effect.
 			StopAllCoroutines();
+			if (View != null)
+				foreach (var c in View.Cells)
+					if (c != null && c.floor != null) c.floor.transform.localScale = Vector3.one;
+			foreach (var item in introBase)
+				if (item.Key != null) item.Key.localScale = item.Value;
 			queueRoutine = null;
 			pending.Clear();
 			animating = false;

@@ -89,6 +89,9 @@ namespace Solnorel
         public bool grand;
 
         private Vector3 popBase = Vector3.one;
+        // True sizes of the flash and the rays, read when each first plays, so an overlapping or
+        // stopped effect always returns to them.
+        private Vector3? flashBase, raysBase;
         private Coroutine anim;
         private bool popBaseRead;
 
@@ -108,11 +111,13 @@ namespace Solnorel
             if (lit != null) lit.SetActive(on);
             if (hole != null) hole.gameObject.SetActive(on);
 
-            // Any running ignition is stopped and flash and rays hidden, so rapid toggles never
-            // leave a half-played effect.
-            if (anim != null) { StopCoroutine(anim); anim = null; }
-            if (flash != null) Juice.SetAlpha(flash, 0f);
-            if (rays != null) Juice.SetAlpha(rays, 0f);
+            // Any running ignition or celebration is stopped with its pop, flash and rays, and
+            // flash and rays are hidden at their true size, so rapid toggles never leave a
+            // half-played effect.
+            StopAllCoroutines();
+            anim = null;
+            if (flash != null) { Juice.SetAlpha(flash, 0f); if (flashBase.HasValue) flash.transform.localScale = flashBase.Value; }
+            if (rays != null) { Juice.SetAlpha(rays, 0f); if (raysBase.HasValue) rays.transform.localScale = raysBase.Value; }
 
             // Coroutines cannot start on an inactive object, so in that case the lamp jumps
             // straight to its final state.
@@ -131,7 +136,7 @@ namespace Solnorel
         {
             if (popTarget == null) popTarget = transform;
             // The pop, flash and rays run as separate coroutines; only the light growth is tracked
-            // in anim, so StopCoroutine(anim) does not stop them.
+            // in anim, and SetLit stops them all.
             StartCoroutine(Juice.Pop(popTarget, popBase, grand ? 1.30f : 1.22f, 0.38f));
 
             if (flash != null) StartCoroutine(FlashRoutine());
@@ -153,7 +158,7 @@ namespace Solnorel
         private IEnumerator RaysRoutine()
         {
             var t = rays.transform;
-            Vector3 s0 = t.localScale;
+            Vector3 s0 = raysBase ??= t.localScale;
             for (float e = 0f; e < 0.7f; e += Time.deltaTime)
             {
                 float k = e / 0.7f;
@@ -185,7 +190,7 @@ namespace Solnorel
         private IEnumerator FlashRoutine()
         {
             var t = flash.transform;
-            Vector3 s0 = t.localScale;
+            Vector3 s0 = flashBase ??= t.localScale;
             for (float e = 0f; e < 0.5f; e += Time.deltaTime)
             {
                 float k = e / 0.5f;

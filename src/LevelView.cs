@@ -49,13 +49,15 @@ namespace Solnorel
         {
             get
             {
-                // Both corners go through TransformPoint and are encapsulated, so rotation or
+                // All four corners go through TransformPoint and are encapsulated, so rotation or
                 // negative scale still gives valid min and max.
                 Vector3 a = transform.TransformPoint(new Vector3(frame.xMin, frame.yMin, 0f));
                 Vector3 b = transform.TransformPoint(new Vector3(frame.xMax, frame.yMax, 0f));
                 var bounds = new Bounds((a + b) * 0.5f, Vector3.zero);
                 bounds.Encapsulate(a);
                 bounds.Encapsulate(b);
+                bounds.Encapsulate(transform.TransformPoint(new Vector3(frame.xMin, frame.yMax, 0f)));
+                bounds.Encapsulate(transform.TransformPoint(new Vector3(frame.xMax, frame.yMin, 0f)));
                 return bounds;
             }
         }

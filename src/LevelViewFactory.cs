@@ -205,7 +205,9 @@ namespace Solnorel {
                     var tri = Sort3(sq.corners[0].coord, sq.corners[1].coord, sq.corners[2].coord);
                     // corners must actually be THOSE cells, not other ones by the same coordinate
                     ok = wantedTriples.Contains(tri) && !keptTriples.Contains(tri)
-                         && cells.TryGetValue(tri.Item1, out var cA) && cA == Find(sq.corners, tri.Item1);
+                         && cells.TryGetValue(tri.Item1, out var cA) && cA == Find(sq.corners, tri.Item1)
+                         && cells.TryGetValue(tri.Item2, out var cB) && cB == Find(sq.corners, tri.Item2)
+                         && cells.TryGetValue(tri.Item3, out var cC) && cC == Find(sq.corners, tri.Item3);
                     if (ok) keptTriples.Add(tri);
                 }
                 // With no square prefab in the theme, every existing square is removed and none is

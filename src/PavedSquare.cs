@@ -63,9 +63,9 @@ namespace Solnorel {
                 if ((sp.GetPosition(i) - p).sqrMagnitude >= 1e-6f) {
                     // The Sprite Shape spline rejects some positions, such as ones too close to a
                     // neighbouring point, with an ArgumentException; the point then keeps its old
-                    // position.
+                    // position, which is recorded so the move is tried again on the next update.
                     try { sp.SetPosition(i, p); }
-                    catch (System.ArgumentException) { }
+                    catch (System.ArgumentException) { last[i] = sp.GetPosition(i); }
                 }
             }
         }

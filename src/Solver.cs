@@ -52,6 +52,8 @@ namespace Solnorel
                     lit = litMask, vents = ventMask, raised = raisedMask,
                 });
 
+            // Without a rules config the default rules give the vent gain.
+            cfg ??= new GameRulesConfig();
             // Returned for any failure: found is false and the path is empty, never null.
             var none = new RouteResult { found = false, path = new List<int>() };
             if (from < 0 || from >= m.NodeCount) return none;

@@ -18,6 +18,9 @@ namespace Solnorel
 
         public bool IsSpent { get; private set; }
 
+        // The flare's true size, read when the first flare starts, so a flare cut short is put back.
+        private Vector3? burstBase;
+
         public void SetSpent(bool used, bool animate)
         {
             IsSpent = used;
@@ -26,9 +29,11 @@ namespace Solnorel
             if (hole != null) hole.gameObject.SetActive(!used);
             if (burst != null)
             {
-                // Any running flare is cancelled and hidden, so repeated calls never stack bursts.
+                // Any running flare is cancelled, hidden and given back its size, so repeated calls
+                // never stack bursts.
                 StopAllCoroutines();
                 Juice.SetAlpha(burst, 0f);
+                if (burstBase.HasValue) burst.transform.localScale = burstBase.Value;
                 // The flare plays only when the vent becomes spent with animation asked for; it
                 // stays hidden on a restore.
                 if (used && animate && isActiveAndEnabled) StartCoroutine(Burst());
@@ -39,7 +44,7 @@ namespace Solnorel
         {
             const float D = 0.9f;
             var t = burst.transform;
-            var s0 = t.localScale;
+            var s0 = burstBase ??= t.localScale;
             for (float e = 0f; e < D; e += Time.deltaTime)
             {
                 float a = e / D;

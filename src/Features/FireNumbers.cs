@@ -310,7 +310,11 @@ namespace Solnorel.Features
             {
                 // Hidden badges are skipped so off-screen work is not wasted on them.
                 if (!pair.Value || !pair.Value.transform.parent.gameObject.activeSelf) continue;
-                if (!ToLocal(pair.Key, 0.05f, out var at)) continue;
+                var placed = ToLocal(pair.Key, 0.05f, out var at);
+                // A badge whose cell is behind the camera, or whose board is gone, shrinks away
+                // until it can be placed again.
+                pair.Value.transform.parent.localScale = placed ? Vector3.one : Vector3.zero;
+                if (!placed) continue;
                 ((RectTransform)pair.Value.transform.parent).anchoredPosition =
                     at + new Vector2(0f, -26f);
             }

@@ -64,6 +64,13 @@ namespace Solnorel.Features
 
         private void LateUpdate() => Sync();
 
+        // LateUpdate stops with this component or its target, so the sibling glow is hidden with
+        // them; the next Sync shows it again.
+        private void OnDisable()
+        {
+            if (glow) glow.gameObject.SetActive(false);
+        }
+
         private void Sync()
         {
             if (!glow) return;

@@ -115,7 +115,8 @@ namespace Solnorel.PerspectiveLevels
             // because its size depends on the current camera.
             if(!dirty&&!force&&hash==lastHash){backdrop.Apply(worldCamera,HeightFog);return;}
             lastHash=hash;dirty=false;
-            var bounds=new Bounds(board.nodes[0].transform.position,Vector3.zero);
+            // The bounds start at the first live node, since destroyed nodes are skipped.
+            var bounds=new Bounds(System.Array.Find(board.nodes,node=>node).transform.position,Vector3.zero);
             foreach(var node in board.nodes) if(node) bounds.Encapsulate(node.transform.position);
             GroundCenter=bounds.center;
             var lookDirection=Quaternion.Euler(0,yaw,0)*Vector3.forward;

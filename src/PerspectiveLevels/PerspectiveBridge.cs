@@ -53,7 +53,13 @@ namespace Solnorel.PerspectiveLevels
         public bool Raised => raised;
 
         void OnEnable() => Build();
-        void OnDisable() => Clear();
+        void OnDisable()
+        {
+            Clear();
+            // Disabling stops a raise or lower part-way; the bridge takes its final pose, as
+            // SetRaised does when disabled, and the rebuild on enable shows it.
+            if (routine != null) { routine = null; lift = raised ? 1 : 0; }
+        }
 
         void LateUpdate()
         {
@@ -85,6 +91,10 @@ namespace Solnorel.PerspectiveLevels
             h = h * 31 + towerScale.GetHashCode();
             h = h * 31 + pierShare.GetHashCode();
             h = h * 31 + railHeight.GetHashCode();
+            h = h * 31 + alongAxis.GetHashCode();
+            h = h * 31 + shadowOffset.GetHashCode();
+            h = h * 31 + shadowOpacity.GetHashCode();
+            h = h * 31 + (towerPrefab ? towerPrefab.GetInstanceID() : 0);
             return h;
         }
 

@@ -42,7 +42,13 @@ namespace Solnorel.PerspectiveLevels
             // cells when lit directly or through a vent.
             bool lit = isBrazier ? braziers : isGate ? open : (direct || vent);
             if (artwork && inactiveSprite) artwork.sprite = lit && activeSprite ? activeSprite : inactiveSprite;
-            if (artwork && tintSharedSpriteState) artwork.color = lit ? activeTint : inactiveTint;
+            if (artwork && tintSharedSpriteState)
+            {
+                var tint = lit ? activeTint : inactiveTint;
+                // The tint replaces the alpha, so a bridge shown raised without a deck keeps its fade.
+                if (raisedShown && !GetComponent<PerspectiveBridge>()) tint.a *= 0.3f;
+                artwork.color = tint;
+            }
             // Non-short-circuit & still works on bools here; a collected key's artwork is hidden.
             if (artwork & isKey) artwork.enabled = !keyTaken;
             // The light pool is shown only for a cell's own flame; vent-lit cells get no pool.

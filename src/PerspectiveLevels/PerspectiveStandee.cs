@@ -58,7 +58,8 @@ namespace Solnorel.PerspectiveLevels
                 artwork.transform.rotation = Quaternion.LookRotation(projected.normalized, upReference);
             }
             if (camera != null)
-                artwork.sortingOrder = 1000 - Mathf.RoundToInt(Vector3.Dot(transform.position, camera.transform.forward) * 100f);
+                // Kept above the shadows' -400, however far along the view a figure stands.
+                artwork.sortingOrder = Mathf.Max(-399, 1000 - Mathf.RoundToInt(Vector3.Dot(transform.position, camera.transform.forward) * 100f));
             if (settings && settings.isActiveAndEnabled)
             {
                 // Figures given explicit settings (the player) fog all child renderers, including
@@ -84,7 +85,8 @@ namespace Solnorel.PerspectiveLevels
             castShadow.transform.localPosition = Vector3.up * 0.018f;
             castShadow.transform.rotation = Quaternion.Euler(0f, shadowAngle, 0f) * Quaternion.Euler(90f, 0f, 0f);
             castShadow.transform.localScale = new Vector3(0.78f, shadowLength, 1f);
-            // Always below the standing figures' orders near 1000, so shadows never cover them.
+            // Always below the standing figures' orders, which stay above -400, so shadows never
+            // cover them.
             castShadow.sortingOrder = -400;
             castShadow.enabled = shadowLength > 0f && shadowOpacity > 0f;
         }

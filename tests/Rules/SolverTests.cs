@@ -32,6 +32,8 @@ namespace Solnorel.Tests.Rules
             r = Optimal(vent);
             Assert.Equal((0, vent.N(0)), (r.cost, r.path[0]));
             AssertWinsWithRequired(vent, r);
+            // Without a rules config the default rules give the same route.
+            Assert.Equal(r.path, Solver.SolveOptimal(vent.map, null, vent.map.start, 0, 0, 0).path);
 
             // Crossing the bridge first is cheaper (7) but strands the keeper: the bridge is crossed last.
             var bridge = new Night("LBP..L");
