@@ -340,7 +340,7 @@ namespace Solnorel
 				? View.FindLink(fromCell, toCell) : null;
 			System.Func<float, Vector3> path = link != null
 				? (t => link.Evaluate(t, fromCell))
-				: (System.Func<float, Vector3>)(t => Vector3.Lerp(a, b, t));
+				: (t => Vector3.Lerp(a, b, t));
 			float length = link != null ? link.Length : Vector3.Distance(a, b);
 			RefreshMarkers();
 
@@ -481,9 +481,9 @@ namespace Solnorel
 				var map = controller.Map;
 				var s = controller.State;
 				// Достижимые соседи — цветным ореолом.
-				foreach (int edge in map.adj[s.pos])
-					if (controller.IsReachable(edge))
-						Place(reachPool, theme != null ? theme.markerReach : null, ref reachUsed, CenterOf(edge));
+				foreach (int next in map.adj[s.pos])
+					if (controller.IsReachable(next))
+						Place(reachPool, theme != null ? theme.markerReach : null, ref reachUsed, CenterOf(next));
 				// Предпросмотр пути под курсором.
 				if (controller.HoverNode >= 0 && controller.HoverPath.Count > 0)
 				{
@@ -556,10 +556,10 @@ namespace Solnorel
 					if (used >= dotPool.Count)
 					{
 						// В пул кладём спрайт точки из созданного префаба.
-						var pref = Instantiate(theme.pathDot, markersRoot);
+						var instance = Instantiate(theme.pathDot, markersRoot);
 						// The pool holds the prefab's child sprite; if the prefab has none, a null
 						// entry takes the slot and is skipped each time.
-						dotPool.Add(pref.GetComponentInChildren<SpriteRenderer>());
+						dotPool.Add(instance.GetComponentInChildren<SpriteRenderer>());
 					}
 					dot = dotPool[used++];
 					if (dot == null) continue;

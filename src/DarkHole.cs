@@ -33,8 +33,8 @@ namespace Solnorel
             var t = light.transform;
             // The sprite's size and the parent's scale are divided out, so the glow's radius is in
             // world units.
-            float parent = t.parent != null ? Mathf.Abs(t.parent.lossyScale.x) : 1f;
-            float s = 2f * radius * radiusScale / Mathf.Max(0.01f, light.sprite.bounds.size.x * parent);
+            float parentScale = t.parent != null ? Mathf.Abs(t.parent.lossyScale.x) : 1f;
+            float s = 2f * radius * radiusScale / Mathf.Max(0.01f, light.sprite.bounds.size.x * parentScale);
             t.localScale = new Vector3(s, s, 1f);
         }
     }

@@ -23,11 +23,11 @@ namespace Solnorel
 
             float height = target.orthographicSize * 2f * overscan;
             float width = height * target.aspect;
-            Vector3 ext = sr.sprite.bounds.size;
+            Vector3 spriteSize = sr.sprite.bounds.size;
             // Max of the two ratios makes the sprite cover the frame on both axes; e.g. a 16x9
             // view over a 10x10 sprite gives 1.6. The 0.01 floor avoids dividing by zero on a
             // degenerate sprite.
-            float s = Mathf.Max(width / Mathf.Max(0.01f, ext.x), height / Mathf.Max(0.01f, ext.y));
+            float s = Mathf.Max(width / Mathf.Max(0.01f, spriteSize.x), height / Mathf.Max(0.01f, spriteSize.y));
             transform.localScale = new Vector3(s, s, 1f);
 
             Vector3 p = target.transform.position;

@@ -24,7 +24,7 @@ namespace Solnorel
         /// Вью занято отыгрышем шага: поход ждёт, пока функция возвращает true
         /// (не дольше maxStepWait).
         /// </summary>
-        public System.Func<bool> viewBusy;
+        public Func<bool> viewBusy;
 
         [Header("Темп")]
         [Tooltip("Дополнительная пауза между шагами при ходьбе по пути (сек). Сам шаг длится, " +
@@ -131,7 +131,7 @@ namespace Solnorel
         public event Action<int, string, FloaterTone> Floater;
         public event Action Clicked;
 
-        GameTexts T
+        GameTexts Texts
         {
             get
             {
@@ -169,11 +169,11 @@ namespace Solnorel
         public bool IsUnlocked(int index)
         {
             if (!campaign || index < 0 || index >= campaign.Count) return false;
-            // Кампания, начинающаяся с учебника, закрыта, пока учебник не пройден;
+            // Кампания ночей после учебника закрыта, пока учебник не пройден;
             // иначе — обычное правило открытия.
             var first = campaign.Get(0);
-            // A campaign whose first level id starts with this prefix is the tutorial campaign and
-            // stays locked until the tutorial flow is finished.
+            // A campaign whose first level id starts with this prefix is the night campaign that
+            // follows the tutorial, and stays locked until the tutorial flow is finished.
             if (first && first.id != null && first.id.StartsWith("perspective-night",
                     StringComparison.Ordinal) && !Solnorel.Features.TutorialFlow.Completed)
                 return false;
@@ -361,7 +361,7 @@ namespace Solnorel
             {
                 string gain = Percent
                     ? "+" + Rules.Fire(res.gain)
-                    : GameTexts.Format(T.floatVent, "gain", res.gain);
+                    : GameTexts.Format(Texts.floatVent, "gain", res.gain);
                 if (res.gain > 0)
                     Floater?.Invoke(node, gain, FloaterTone.Gas);
             }

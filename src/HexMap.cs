@@ -66,9 +66,9 @@ namespace Solnorel
         /// </summary>
         public static Vector2Int[] Dirs(int row) => (row & 1) == 0 ? EvenDirs : OddDirs;
 
+        public const float Sqrt3 = 1.7320508f;
         /// <summary>World position of a cell for a pointy-top odd-r grid with no
         /// height: x = s·√3·(c + ½·(r mod 2)), y = −s·1.5·r.</summary>
-        public const float Sqrt3 = 1.7320508f;
         public static Vector2 CellToLocal(Vector2Int c, float size)
         {
             // Example: size 1, cell (0,1) sits at x = 0.866, y = -1.5; odd rows get a half-cell
@@ -173,7 +173,7 @@ namespace Solnorel
             {
                 // Short or null rows are padded with spaces, giving a rectangular grid.
                 var ch = map[r] != null && c < map[r].Length ? map[r][c] : ' ';
-                Describe(ch, cfg, out var kind, out var cost, out var lamp, out var vent, out var s, out var brazier, out var key);
+                Describe(ch, cfg, out var kind, out var cost, out var lamp, out var vent, out var isStart, out var brazier, out var key);
                 var cell = new HexCell
                 {
                     pos = new Vector2Int(c, r),
@@ -184,7 +184,7 @@ namespace Solnorel
                     vent = vent,
                     brazier = brazier,
                     key = key,
-                    start = s,
+                    start = isStart,
                     walkable = kind == CellKind.Street || kind == CellKind.Puddle || kind == CellKind.Bridge || kind == CellKind.Gate,
                 };
                 grid[c, r] = cell;
@@ -202,20 +202,20 @@ namespace Solnorel
             bridgeIndex = Filled(n);
             brazierIndex = Filled(n);
             keyIndex = Filled(n);
-            var tmp = new List<int>(6);
+            var neighbours = new List<int>(6);
             for (var i = 0; i < n; i++)
             {
                 var cell = nodes[i];
-                tmp.Clear();
+                neighbours.Clear();
                 // Only walkable neighbours are kept; adj is symmetric because walkability does not
                 // depend on direction.
                 foreach (var d in Dirs(cell.pos.y))
                 {
                     var nb = Get(cell.pos + d);
-                    if (nb != null && nb.walkable) tmp.Add(nb.node);
+                    if (nb != null && nb.walkable) neighbours.Add(nb.node);
                 }
 
-                adj[i] = tmp.ToArray();
+                adj[i] = neighbours.ToArray();
                 // The first 'P' in row-major order is the start; later 'P' cells are plain street.
                 if (cell.start && start < 0) start = i;
                 // Capped at 63 so every index fits a ulong mask; extra lamps get index -1, cannot

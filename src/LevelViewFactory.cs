@@ -219,12 +219,11 @@ namespace Solnorel {
             }
             if (theme.square != null) {
                 foreach (var tri in wantedTriples) {
-                    var t = tri;
-                    if (keptTriples.Contains(t)) continue;
+                    if (keptTriples.Contains(tri)) continue;
                     var go = spawn(theme.square.gameObject, view.squaresRoot);
-                    go.name = $"Square {t.Item1.x},{t.Item1.y}";
+                    go.name = $"Square {tri.Item1.x},{tri.Item1.y}";
                     go.transform.localPosition = Vector3.zero;
-                    go.GetComponent<PavedSquare>().Setup(cells[t.Item1], cells[t.Item2], cells[t.Item3]);
+                    go.GetComponent<PavedSquare>().Setup(cells[tri.Item1], cells[tri.Item2], cells[tri.Item3]);
                     rep.squaresAdded++;
                 }
             }
@@ -256,8 +255,8 @@ namespace Solnorel {
                     // pointing at cells that were replaced this pass.
                     ok = wantedRoads.Contains(key) && !keptRoads.Contains(key)
                          && st.bridgeLink == bridge
-                         && cells.TryGetValue(st.a.coord, out var x) && x == st.a
-                         && cells.TryGetValue(st.b.coord, out var y) && y == st.b;
+                         && cells.TryGetValue(st.a.coord, out var cellA) && cellA == st.a
+                         && cells.TryGetValue(st.b.coord, out var cellB) && cellB == st.b;
                     if (ok) keptRoads.Add(key);
                 }
                 if (!ok) {
@@ -266,16 +265,15 @@ namespace Solnorel {
                 }
             }
             foreach (var pair in wantedRoads) {
-                var p = pair;
-                if (keptRoads.Contains(p)) continue;
-                bool isBridge = level.GetChar(p.Item1.x, p.Item1.y) == 'B'
-                                || level.GetChar(p.Item2.x, p.Item2.y) == 'B';
+                if (keptRoads.Contains(pair)) continue;
+                bool isBridge = level.GetChar(pair.Item1.x, pair.Item1.y) == 'B'
+                                || level.GetChar(pair.Item2.x, pair.Item2.y) == 'B';
                 // A bridge link falls back to the plain street prefab when the theme has no bridge
                 // street; with neither, the link is skipped.
                 var src = isBridge && theme.bridgeStreet != null ? theme.bridgeStreet : theme.street;
                 if (src == null) continue;
                 var go = spawn(src.gameObject, view.streetsRoot);
-                go.name = $"Street {p.Item1.x},{p.Item1.y} - {p.Item2.x},{p.Item2.y}";
+                go.name = $"Street {pair.Item1.x},{pair.Item1.y} - {pair.Item2.x},{pair.Item2.y}";
                 go.transform.localPosition = Vector3.zero;
                 var st = go.GetComponent<StreetLink>();
                 st.bridgeLink = isBridge;
@@ -285,7 +283,7 @@ namespace Solnorel {
                 // which streets already existed.
                 if (!isBridge && !wantedPairs.Contains(pair) && theme.streetBend > 0f)
                     bend = (float)(rnd.NextDouble() * 2.0 - 1.0) * theme.streetBend;
-                st.Setup(cells[p.Item1], cells[p.Item2], bend, theme.streetWidth);
+                st.Setup(cells[pair.Item1], cells[pair.Item2], bend, theme.streetWidth);
                 rep.streetsAdded++;
             }
 
@@ -293,13 +291,13 @@ namespace Solnorel {
             foreach (var kv in cells) {
                 var c = kv.Value;
                 if (c == null || c.bridge == null) continue;
-                var set = new List<CellView>();
+                var neighbours = new List<CellView>();
                 foreach (var d in HexMap.Dirs(kv.Key.y)) {
                     var q = kv.Key + d;
                     if (!Walkable(level.GetChar(q.x, q.y))) continue;
-                    if (cells.TryGetValue(q, out var nb)) set.Add(nb);
+                    if (cells.TryGetValue(q, out var nb)) neighbours.Add(nb);
                 }
-                c.bridge.Setup(c, set);
+                c.bridge.Setup(c, neighbours);
             }
 
             // Water: one plane
@@ -521,7 +519,7 @@ namespace Solnorel {
         public GameController controller;
         public DarknessController darkness;
 
-        private UnityEngine.Coroutine routine;
+        private Coroutine routine;
 
         /// <summary>
         /// Without a game controller no events are subscribed, so this component stays idle.
@@ -554,7 +552,7 @@ namespace Solnorel {
         }
 
         private System.Collections.IEnumerator Won() {
-            yield return new UnityEngine.WaitForSeconds(winHold);
+            yield return new WaitForSeconds(winHold);
             // Fade to black before the level changes.
             if (darkness != null)
                 yield return darkness.FadeBlackout(1f, fadeTime);
@@ -567,7 +565,7 @@ namespace Solnorel {
         }
 
         private System.Collections.IEnumerator Lost() {
-            yield return new UnityEngine.WaitForSeconds(lostHold);
+            yield return new WaitForSeconds(lostHold);
             // Retry the same night if it is still lost.
             routine = null;
             // The night is restarted only if it is still lost; an undo or restart during the wait

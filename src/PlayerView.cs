@@ -212,9 +212,8 @@ namespace Solnorel
             var lift = hopHeight * Mathf.Sin(Mathf.PI * Mathf.Clamp01((k - 0.12f) / 0.76f));
             body.localPosition = bodyBasePos + Vector3.up * lift;
             Vector2 s;
-            // Both ends of this lerp are equal, so the crouch holds a constant squash during the
-            // first 12% of the hop.
-            if (k < 0.12f) s = Vector2.Lerp(new Vector2(1 + squash, 1 - squash), new Vector2(1 + squash, 1 - squash), k / 0.12f);
+            // The crouch holds a constant squash during the first 12% of the hop.
+            if (k < 0.12f) s = new Vector2(1 + squash, 1 - squash);
             else if (k < 0.45f) s = Vector2.Lerp(new Vector2(1 + squash, 1 - squash), new Vector2(1 - stretch * 0.6f, 1 + stretch), (k - 0.12f) / 0.33f);
             else if (k < 0.82f) s = Vector2.Lerp(new Vector2(1 - stretch * 0.6f, 1 + stretch), Vector2.one, (k - 0.45f) / 0.37f);
             else s = Vector2.Lerp(Vector2.one, new Vector2(1 + squash, 1 - squash), (k - 0.82f) / 0.18f);
@@ -258,10 +257,10 @@ namespace Solnorel
 
         IEnumerator DenyRoutine()
         {
-            const float t0 = 0.32f;
-            for (float t = 0; t < t0; t += Time.deltaTime)
+            const float duration = 0.32f;
+            for (float t = 0; t < duration; t += Time.deltaTime)
             {
-                var k = t / t0;
+                var k = t / duration;
                 body.localPosition = bodyBasePos + Vector3.right * (Mathf.Sin(k * Mathf.PI * 6) * 0.05f * (1 - k));
                 body.localScale = new Vector3(bodyBaseScale.x * (1 + 0.06f * (1 - k)), bodyBaseScale.y * (1 - 0.06f * (1 - k)), bodyBaseScale.z);
                 yield return null;

@@ -158,18 +158,18 @@ namespace Solnorel
             // start with. Peak begins at 1 so at least one unit is always required. Example: costs
             // 2, 3 and a vent netting -4 give totals 2, 5, 1, so peak is 5.
             int flame = 0, peak = 1;
-            ulong l = litMask, v = ventMask;
+            ulong lit = litMask, vents = ventMask;
             foreach (var st in revKeys)
             {
                 HexCell c = m.nodes[st.node];
                 path.Add(st.node);
                 int ventGain = 0;
                 int li = m.lampIndex[st.node];
-                if (li >= 0 && !GameState.Has(l, li)) l = GameState.With(l, li);
+                if (li >= 0 && !GameState.Has(lit, li)) lit = GameState.With(lit, li);
                 int vi = m.ventIndex[st.node];
-                if (vi >= 0 && !GameState.Has(v, vi))
+                if (vi >= 0 && !GameState.Has(vents, vi))
                 {
-                    v = GameState.With(v, vi);
+                    vents = GameState.With(vents, vi);
                     ventGain += cfg.ventGain;
                 }
                 flame += c.cost - ventGain;
@@ -221,18 +221,18 @@ namespace Solnorel
             if (m.LampCount > 0 && (start.lit & allLamps) == allLamps)
                 return new RouteResult { found = true, cost = 0, required = 0, path = new List<int>() };
 
-            var start0 = new PKey(start.pos, start.lit, start.vents, start.braziers,
+            var startKey = new PKey(start.pos, start.lit, start.vents, start.braziers,
                 start.raised, start.keys);
             var best = new Dictionary<PKey, (int flame, int moves)>
-                { [start0] = (start.flame, 0) };
+                { [startKey] = (start.flame, 0) };
             var prev = new Dictionary<PKey, PKey>();
 
             var queue = new Queue<PKey>();
-            var inQueue = new HashSet<PKey> { start0 };
-            queue.Enqueue(start0);
+            var inQueue = new HashSet<PKey> { startKey };
+            queue.Enqueue(startKey);
 
             var probe = new GameState();
-            PKey bestKey = start0;
+            PKey bestKey = startKey;
             // Winning states are ranked separately from the search: the most fire left is best,
             // and among equal fire the fewest moves.
             int bestFlame = int.MinValue, bestMoves = int.MaxValue;
@@ -291,7 +291,7 @@ namespace Solnorel
             var rev = new List<int>();
             PKey w = bestKey;
             int guard = 0;
-            while (!w.Equals(start0) && guard++ < 100000)
+            while (!w.Equals(startKey) && guard++ < 100000)
             {
                 rev.Add(w.node);
                 if (!prev.TryGetValue(w, out w)) break;

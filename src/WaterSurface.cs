@@ -77,18 +77,18 @@ namespace Solnorel
             {
                 // Neighbour distance for hex centres is √3 times size; the 15% slack absorbs
                 // rounding. Example: size 1 gives about 1.99.
-                float near = Mathf.Sqrt(3f) * size * 1.15f;
+                float near = HexMap.Sqrt3 * size * 1.15f;
                 for (int i = 0; i < n && ns < segs.Length; i++)
                 {
                     var pa = (Vector2)cells[i].Center;
                     for (int j = i + 1; j < n && ns < segs.Length; j++)
                     {
                         var pb = (Vector2)cells[j].Center;
-                        var wk = pb - pa;
+                        var delta = pb - pa;
                         // The vertical squash is undone before measuring, so neighbours above and
                         // below still pass the test.
-                        wk.y /= Mathf.Max(0.3f, view.yScale);
-                        if (wk.magnitude > near) continue;
+                        delta.y /= Mathf.Max(0.3f, view.yScale);
+                        if (delta.magnitude > near) continue;
                         segs[ns++] = new Vector4(pa.x, pa.y, pb.x, pb.y);
                         // Each segment is turned to point rightward before summing, so opposite
                         // directions do not cancel the flow.
