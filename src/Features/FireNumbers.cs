@@ -38,12 +38,12 @@ namespace Solnorel.Features
             // else.
             host.SetAsFirstSibling();
 
-            var spread = host.gameObject.AddComponent<FireNumbers>();
-            spread.controller = controller;
-            spread.presentation = presentation;
-            spread.layer = host;
-            spread.font = UiKit.FontFrom(canvas);
-            return spread;
+            var numbers = host.gameObject.AddComponent<FireNumbers>();
+            numbers.controller = controller;
+            numbers.presentation = presentation;
+            numbers.layer = host;
+            numbers.font = UiKit.FontFrom(canvas);
+            return numbers;
         }
 
         void Start()

@@ -54,8 +54,8 @@ namespace Solnorel.Features
             var native = new Vector2Int(maxW, maxH);
             // The monitor's own size is always offered, even when it is not a standard one.
             if (!list.Contains(native)) list.Add(native);
-            // Sorted by pixel count, then width: 1920x1080 (2073600) comes before 1680x1050 is
-            // ruled out by area, and equal areas order by the narrower first.
+            // Sorted by pixel count, then width: 1680x1050 (1764000) comes before 1920x1080
+            // (2073600), and equal areas order by the narrower first.
             return list.Distinct().OrderBy(v => v.x * v.y).ThenBy(v => v.x).ToList();
         }
 
@@ -188,7 +188,7 @@ namespace Solnorel.Features
                 ? UnityEngine.InputSystem.Mouse.current.position.ReadValue()
                 : (Vector2)transform.position;
             // The camera is null because the tooltip canvas is a screen-space overlay.
-            UnityEngine.RectTransformUtility.ScreenPointToLocalPointInRectangle(root, at, null, out Vector2 local);
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(root, at, null, out Vector2 local);
 
             // Width is text plus 18 px padding per side, capped at 460; a 500 px line gives a 460
             // wide panel with 424 px of wrapped text.
@@ -234,7 +234,7 @@ namespace Solnorel.Features
             tipText.rectTransform.anchorMin = tipText.rectTransform.anchorMax = new Vector2(0f, 1f);
             tipText.rectTransform.pivot = new Vector2(0f, 1f);
             tipText.rectTransform.anchoredPosition = new Vector2(18f, -11f);
-            tipText.horizontalOverflow = UnityEngine.HorizontalWrapMode.Wrap; // длинную строку переносим, фон растёт по высоте
+            tipText.horizontalOverflow = HorizontalWrapMode.Wrap; // длинную строку переносим, фон растёт по высоте
             tipText.gameObject.AddComponent<UnityEngine.UI.ContentSizeFitter>().verticalFit = UnityEngine.UI.ContentSizeFitter.FitMode.PreferredSize;
         }
     }

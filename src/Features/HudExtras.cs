@@ -102,7 +102,7 @@ namespace Solnorel.Features
         [Range(0f, 2f), Tooltip("Небольшой отскок при появлении. 0 — без отскока.")]
         public float overshoot = 1.1f;
 
-        MenuSlideMotion.Phase phase;
+        Phase phase;
         CanvasGroup gate;
         Vector3[] home, offset;
         Color dimColor;
@@ -177,7 +177,7 @@ namespace Solnorel.Features
                 content[i].anchoredPosition3D = home[i];
                 content[i].GetWorldCorners(corners);
                 foreach (var corner in corners)
-                    top = Mathf.Min(top, UnityEngine.RectTransformUtility.WorldToScreenPoint(camera, corner).y);
+                    top = Mathf.Min(top, RectTransformUtility.WorldToScreenPoint(camera, corner).y);
             }
             // Lift runs from the lowest content edge to the screen top plus 48 px; with no content
             // nothing moves.
@@ -185,11 +185,11 @@ namespace Solnorel.Features
             for (int i = 0; i < content.Length; i++)
             {
                 var root = (RectTransform)content[i].parent;
-                Vector2 from = UnityEngine.RectTransformUtility.WorldToScreenPoint(camera, content[i].position);
-                UnityEngine.RectTransformUtility.ScreenPointToLocalPointInRectangle(root, from, camera, out Vector2 start);
+                Vector2 from = RectTransformUtility.WorldToScreenPoint(camera, content[i].position);
+                RectTransformUtility.ScreenPointToLocalPointInRectangle(root, from, camera, out Vector2 start);
                 // Converting both points into the parent's local space makes the offset follow the
                 // canvas scale.
-                UnityEngine.RectTransformUtility.ScreenPointToLocalPointInRectangle(root, from + Vector2.up * lift, camera, out Vector2 end);
+                RectTransformUtility.ScreenPointToLocalPointInRectangle(root, from + Vector2.up * lift, camera, out Vector2 end);
                 offset[i] = end - start;
             }
             screenWidth = Screen.width;

@@ -28,7 +28,7 @@ namespace Solnorel.Features
         {
             // Пузырь встаёт в зону «Future dialogue bubble space», а без неё — к левому верхнему углу HUD.
             RectTransform zone = Find(hud.transform, "Future dialogue bubble space") as RectTransform;
-            var anchor = zone != null ? (Transform)zone
+            var anchor = zone != null ? zone
                                       : (hud.topLeft != null ? hud.topLeft : hud.transform);
             var font = hud.nightTitle != null ? hud.nightTitle.font : UiKit.FontFrom(hud);
             var rect = UiKit.Box("Speech bubble (tutorial)", anchor);

@@ -83,12 +83,12 @@ namespace Solnorel.Features
             if (glow.transform.parent != r.parent) glow.transform.SetParent(r.parent, false);
             // Сияние сидит прямо перед `under` (корпусом), если он сосед цели, иначе перед самой целью.
             var anchor = under && under.parent == r.parent ? under : r;
-            int order = anchor.GetSiblingIndex();
-            int cur = glow.transform.GetSiblingIndex();
+            int anchorIndex = anchor.GetSiblingIndex();
+            int glowIndex = glow.transform.GetSiblingIndex();
             // Keeps the glow exactly one index before the anchor. For glow 2 and anchor 5 it moves
             // to 4 and the anchor becomes 5. For a glow after the anchor it takes the anchor's
             // index and pushes the anchor up.
-            if (cur != order - 1) glow.transform.SetSiblingIndex(cur < order ? order - 1 : order);
+            if (glowIndex != anchorIndex - 1) glow.transform.SetSiblingIndex(glowIndex < anchorIndex ? anchorIndex - 1 : anchorIndex);
 
             // Only localScale.x scales the size. A 100×40 rect with scale (1.5, 2.2) gives 150×88,
             // and each side is at least minSize.

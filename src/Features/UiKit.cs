@@ -84,10 +84,10 @@ namespace Solnorel.Features
                 tex.wrapMode = TextureWrapMode.Clamp;
                 var pix = new Color32[size * size];
                 // вершины треугольника: левый верхний угол и две точки на правом краю
-                var top = new Vector2(0f, 64f);
+                var top = new Vector2(0f, size);
                 // The right-edge points sit at 78% and 18% of the height (49.92/64 and 11.52/64).
-                var rgtTop = new Vector2(64f, 49.92f);
-                var rgtBot = new Vector2(64f, 11.52f);
+                var rgtTop = new Vector2(size, 49.92f);
+                var rgtBot = new Vector2(size, 11.52f);
                 for (int y = 0; y < size; y++)
                     for (int x = 0; x < size; x++)
                     {
