@@ -23,7 +23,7 @@ public sealed class LevelSelectionView : MonoBehaviour
     /// Busy covers the gap between a click and the start of a slide, and the motion flag covers the
     /// slide itself; input is ignored while either is true.
     /// </summary>
-    public bool IsTransitioning => busy || (bool)motion && motion.IsAnimating;
+    public bool IsTransitioning => busy || motion && motion.IsAnimating;
 
     private void Awake()
     {

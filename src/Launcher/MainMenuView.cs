@@ -31,7 +31,7 @@ public sealed class MainMenuView : MonoBehaviour
     }
     private MenuSlideMotion motion;
     private bool busy;
-    public bool IsTransitioning => busy || (bool)motion && motion.IsAnimating;
+    public bool IsTransitioning => busy || motion && motion.IsAnimating;
 
     private void Start()
     {

@@ -17,7 +17,7 @@ namespace Solnorel.Launcher
     // -menu-check <output folder>
     public sealed class MenuNavigationCheck : MonoBehaviour
     {
-        [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.AfterSceneLoad)]
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void Begin()
         {
             var arguments = Environment.GetCommandLineArgs();
@@ -86,7 +86,7 @@ namespace Solnorel.Launcher
             Require(menu.newGameButton.interactable && menu.quitButton.interactable && menu.settingsButton.interactable && menu.levelMapButton.interactable,
                 "All four main menu actions are enabled");
             string[] expectedCaptions = { "Новая игра", "Выбрать уровень", "Настройки", "Выход" };
-            for (int c = 0; c < 4; c++)
+            for (int c = 0; c < buttons.Length; c++)
             {
                 var text = buttons[c].GetComponentInChildren<Text>();
                 Require(text.text == expectedCaptions[c], "Caption: " + expectedCaptions[c]);

@@ -32,9 +32,9 @@ namespace Solnorel.UI
             }
             for (int i = 0; i < tabs.Count; i++)
             {
-                var enabled = i < count;
-                tabs[i].gameObject.SetActive(enabled);
-                if (!enabled) continue;
+                var active = i < count;
+                tabs[i].gameObject.SetActive(active);
+                if (!active) continue;
                 var level = controller.campaign.Get(i);
                 // done means the night has a saved record, regardless of stars.
                 tabs[i].Set(i, level, i == controller.LevelIndex,

@@ -78,9 +78,9 @@ namespace Solnorel.UI
             var state = controller.State;
             var map = controller.Map;
             var won = controller.Status == GameStatus.Won;
-            var stars = controller.Stars;
+            var earned = controller.Stars;
             // A perfect result needs a win with all three stars.
-            var perfect = won && stars == 3;
+            var perfect = won && earned == 3;
             var lit = GameState.PopCount(state.lit);
 
             SetText(kicker, won ? Texts.resultKickerWon : Texts.resultKickerLost);
@@ -96,10 +96,8 @@ namespace Solnorel.UI
             SetText(body, summary);
 
             SetActive(starsRow, won);
-            // this.stars is the image array; the local stars is the earned count from the
-            // controller.
-            for (int i = 0; i < this.stars.Length; i++)
-                if (this.stars[i] != null) this.stars[i].sprite = i < stars ? starFull : starEmpty;
+            for (int i = 0; i < stars.Length; i++)
+                if (stars[i] != null) stars[i].sprite = i < earned ? starFull : starEmpty;
 
             SetText(stat1Label, Texts.statLamps);
             SetText(stat1Value, $"{lit}/{map.LampCount}");
@@ -132,7 +130,7 @@ namespace Solnorel.UI
             {
                 var k = t / fadeTime;
                 group.alpha = Mathf.Lerp(from, to, k);
-                if (card != null & show)
+                if (card != null && show)
                     card.localScale = Vector3.one * Mathf.Lerp(0.94f, 1f, Juice.EaseOutBack(k));
                 yield return null;
             }
