@@ -1,7 +1,8 @@
 using UnityEngine;
 
 namespace Solnorel.PerspectiveLevels
-{    public sealed class LevelBackdrop {
+{
+    public sealed class LevelBackdrop {
         static readonly int TextureTransform=Shader.PropertyToID("_MainTex_ST");
         GameObject surface; Mesh mesh; MeshRenderer renderer; Material material; MaterialPropertyBlock block;
         public void Apply(Camera camera, LevelHeightFog fog) {

@@ -2,7 +2,8 @@ using System.Collections.Generic;
 using UnityEngine;
 
 namespace Solnorel.PerspectiveLevels
-{    [System.Serializable]
+{
+    [System.Serializable]
     public sealed class HeightFogSettings {
         public bool enabled=true;
         [Min(0)] public float centerHeight=.3f;

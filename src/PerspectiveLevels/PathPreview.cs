@@ -192,7 +192,7 @@ namespace Solnorel.PerspectiveLevels
                 }
             t.SetPixels32(pixels); t.Apply();
             dash = Sprite.Create(t, new Rect(0, 0, 24, 64), new Vector2(.5f, .5f),
-                Mathf.Max(24, 64));
+                64);
             dash.name = "Path dash";
             return dash;
         }

@@ -265,8 +265,8 @@ namespace Solnorel.PerspectiveLevels
             foreach (var sr in GetComponentsInChildren<SpriteRenderer>(true))
                 if (sr.sprite && sr.sprite.name.StartsWith("junction") && !sr.transform.IsChildOf(container))
                     Hide(sr);
-            foreach (var childRenderer in container.GetComponentsInChildren<Transform>(true))
-                childRenderer.gameObject.hideFlags = HideFlags.DontSave | HideFlags.DontSaveInBuild;
+            foreach (var child in container.GetComponentsInChildren<Transform>(true))
+                child.gameObject.hideFlags = HideFlags.DontSave | HideFlags.DontSaveInBuild;
             foreach (var standee in container.GetComponentsInChildren<PerspectiveStandee>(true))
                 standee.Refresh();
 

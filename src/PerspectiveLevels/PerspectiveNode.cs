@@ -32,7 +32,7 @@ namespace Solnorel.PerspectiveLevels
             bool direct = GameState.Has(state.lit, map.lampIndex[index]);
             bool vent = GameState.Has(state.vents, map.ventIndex[index]);
             bool isBrazier = map.brazierIndex[index] >= 0;
-            bool braziers = isBrazier && !GameState.Has(state.braziers, map.brazierIndex[index]);
+            bool brazierLit = isBrazier && !GameState.Has(state.braziers, map.brazierIndex[index]);
             bool isKey = map.keyIndex[index] >= 0;
             bool keyTaken = isKey && GameState.Has(state.keys, map.keyIndex[index]);
             bool isGate = source.kind == CellKind.Gate;
@@ -40,7 +40,7 @@ namespace Solnorel.PerspectiveLevels
 
             // Braziers count as lit while not yet spent, gates once any key is held, and other
             // cells when lit directly or through a vent.
-            bool lit = isBrazier ? braziers : isGate ? open : (direct || vent);
+            bool lit = isBrazier ? brazierLit : isGate ? open : (direct || vent);
             if (artwork && inactiveSprite) artwork.sprite = lit && activeSprite ? activeSprite : inactiveSprite;
             if (artwork && tintSharedSpriteState)
             {
@@ -49,10 +49,10 @@ namespace Solnorel.PerspectiveLevels
                 if (raisedShown && !GetComponent<PerspectiveBridge>()) tint.a *= 0.3f;
                 artwork.color = tint;
             }
-            // Non-short-circuit & still works on bools here; a collected key's artwork is hidden.
-            if (artwork & isKey) artwork.enabled = !keyTaken;
+            // A collected key's artwork is hidden.
+            if (artwork && isKey) artwork.enabled = !keyTaken;
             // The light pool is shown only for a cell's own flame; vent-lit cells get no pool.
-            bool local = isBrazier ? braziers : direct;
+            bool local = isBrazier ? brazierLit : direct;
             if (lightPool)
             {
                 lightPool.SetActive(local);

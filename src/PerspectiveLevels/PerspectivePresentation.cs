@@ -153,8 +153,8 @@ namespace Solnorel.PerspectiveLevels
             if (!pathPreview) pathPreview = new GameObject("Path preview (dashes)").AddComponent<PathPreview>();
             // The dashed path reuses the first node marker's material; with no nodes or no marker
             // it gets null.
-            var streetSurface = board.nodes.Length > 0 && board.nodes[0].marker ? board.nodes[0].marker.sharedMaterial : null;
-            pathPreview.Setup(controller, board, streetSurface);
+            var dashMaterial = board.nodes.Length > 0 && board.nodes[0].marker ? board.nodes[0].marker.sharedMaterial : null;
+            pathPreview.Setup(controller, board, dashMaterial);
             var card = player.GetComponent<PerspectiveStandee>();
             card.viewCamera = worldCamera;
             card.levelSettings = GetComponentInParent<LevelCameraSettings>();
@@ -237,8 +237,8 @@ namespace Solnorel.PerspectiveLevels
                 // direction sampled ±0.05 around the current point.
                 if (curved && Mathf.Abs(dx) <= 0.01f)
                 {
-                    float d2 = Vector3.Dot(street.Evaluate(Mathf.Min(1f, e + 0.05f), originNode) - street.Evaluate(Mathf.Max(0f, e - 0.05f), originNode), worldCamera.transform.right);
-                    if (Mathf.Abs(d2) > 0.02f) facing = d2 < 0f ? -1f : 1f;
+                    float localDx = Vector3.Dot(street.Evaluate(Mathf.Min(1f, e + 0.05f), originNode) - street.Evaluate(Mathf.Max(0f, e - 0.05f), originNode), worldCamera.transform.right);
+                    if (Mathf.Abs(localDx) > 0.02f) facing = localDx < 0f ? -1f : 1f;
                 }
                 // A sine hop peaking 0.11 units mid-step.
                 player.position = at + Vector3.up * (Mathf.Sin(t * Mathf.PI) * 0.11f);

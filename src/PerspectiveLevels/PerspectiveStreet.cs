@@ -278,13 +278,13 @@ namespace Solnorel.PerspectiveLevels
 
             BuildCurve();
             var count = samples.Count;
-            var climb = Raise > 0.001f;
+            var raised = Raise > 0.001f;
             // Each sample has 2 road vertices, or 6 when raised: the road edge repeated for each
             // wall plus a base point per side.
-            var verts = new Vector3[count * (climb ? 6 : 2)];
+            var verts = new Vector3[count * (raised ? 6 : 2)];
             var uv = new Vector2[verts.Length];
             var color = new Color[verts.Length];
-            var tris = new List<int>((count - 1) * (climb ? 18 : 6));
+            var tris = new List<int>((count - 1) * (raised ? 18 : 6));
             var tile = Mathf.Max(0.1f, tileLength);
             float v0 = textureV.x, v1 = textureV.y;
 
@@ -302,7 +302,7 @@ namespace Solnorel.PerspectiveLevels
                 // Lifts the road a little above the sample to keep it out of the ground surface.
                 var p = samples[i] + Vector3.up * 0.012f;
 
-                var d = i * (climb ? 6 : 2);
+                var d = i * (raised ? 6 : 2);
                 // Вершины — в локальном пространстве улицы.
                 verts[d] = transform.InverseTransformPoint(p - side);
                 verts[d + 1] = transform.InverseTransformPoint(p + side);
@@ -311,18 +311,18 @@ namespace Solnorel.PerspectiveLevels
                 uv[d + 1] = new Vector2(u, v1);
                 color[d] = color[d + 1] = Color.white;
 
-                if (climb)
+                if (raised)
                 {
                     // Wall bases sit just below the lower end, so walls reach the ground along the
                     // whole street.
-                    var base3 = new Vector3(p.x, Mathf.Min(from.position.y, to.position.y) - 0.03f, p.z);
-                    var height = p.y - base3.y;
+                    var wallBase = new Vector3(p.x, Mathf.Min(from.position.y, to.position.y) - 0.03f, p.z);
+                    var height = p.y - wallBase.y;
                     // Wall tops duplicate the road edge vertices so the walls can carry their own
                     // colour and UVs.
                     verts[d + 2] = verts[d];
-                    verts[d + 3] = transform.InverseTransformPoint(base3 - side * slope);
+                    verts[d + 3] = transform.InverseTransformPoint(wallBase - side * slope);
                     verts[d + 4] = verts[d + 1];
-                    verts[d + 5] = transform.InverseTransformPoint(base3 + side * slope);
+                    verts[d + 5] = transform.InverseTransformPoint(wallBase + side * slope);
                     // Wall UVs stretch into the texture with height but stop at 60% of the V
                     // range. They reach that full tuck once the height equals the width.
                     var tuck = Mathf.Min(1f, height / Mathf.Max(0.01f, width))
@@ -339,9 +339,9 @@ namespace Solnorel.PerspectiveLevels
 
                 if (i < count - 1)
                 {
-                    var n = d + (climb ? 6 : 2);
+                    var n = d + (raised ? 6 : 2);
                     tris.AddRange(new[] { d, d + 1, n + 1, d, n + 1, n });
-                    if (climb)
+                    if (raised)
                     {
                         tris.AddRange(new[] { d + 2, n + 2, n + 3, d + 2, n + 3, d + 3 });
                         tris.AddRange(new[] { d + 4, d + 5, n + 5, d + 4, n + 5, n + 4 });

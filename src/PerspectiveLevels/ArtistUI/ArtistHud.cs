@@ -88,7 +88,7 @@ namespace Solnorel.PerspectiveLevels.ArtistUI {
         public void Dismiss() { ExitMenus(() => { dismissed = true; Refresh(); }); }
         public void MainMenu() {
             // A failed load leaves this level interactive instead of a dead, scene-less app.
-            ExitMenus(() => { sceneLeaving = Launcher.MenuScenes.Load("Assets/Solnorel/MainMenu/Scenes/MainMenu.unity"); if (!sceneLeaving) Refresh(); });
+            ExitMenus(() => { sceneLeaving = Launcher.MenuScenes.Load(Launcher.MenuScenes.Menu); if (!sceneLeaving) Refresh(); });
         }
         // Exiting (or replacing) the level state first hides a menu so it animates away
         // instead of vanishing in one frame, then performs the action against hidden state.

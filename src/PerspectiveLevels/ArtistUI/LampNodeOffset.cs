@@ -40,10 +40,10 @@ namespace Solnorel.PerspectiveLevels.ArtistUI
                 if (!anchor.visual) continue;
                 // The world-space displacement is converted into the parent's space so scaled or
                 // rotated parents still move the visual exactly distance units on the ground.
-                Vector3 y = anchor.visual.parent
+                Vector3 localDisplacement = anchor.visual.parent
                     ? anchor.visual.parent.InverseTransformVector(displacement)
                     : displacement;
-                anchor.visual.localPosition = anchor.originalLocalPosition + y;
+                anchor.visual.localPosition = anchor.originalLocalPosition + localDisplacement;
                 PerspectiveStandee standee = anchor.visual.GetComponent<PerspectiveStandee>();
                 if (standee) standee.Refresh();
             }

@@ -69,8 +69,7 @@ namespace Solnorel.PerspectiveLevels.ArtistUI
                 ? UnityEngine.Sprites.DataUtility.GetOuterUV(flame.sprite)
                 : new Vector4(0f, 0f, 1f, 1f));
             if (halo) halo.charge = Mathf.Clamp01(charge);
-            float timeValue = Time.time;
-            instance.SetFloat("_Clock", timeValue);
+            instance.SetFloat("_Clock", Time.time);
         }
 
         /// <summary>

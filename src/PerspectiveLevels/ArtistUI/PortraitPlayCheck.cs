@@ -74,14 +74,14 @@ namespace Solnorel.PerspectiveLevels.ArtistUI
             {
                 ArtistHud hud = FindFirstObjectByType<ArtistHud>();
                 GameController game = hud.controller;
-                PortraitExpression image = hud.GetComponentInChildren<PortraitExpression>();
-                Check(game.LevelIndex == n && image && image.BoundController == game,
+                PortraitExpression portrait = hud.GetComponentInChildren<PortraitExpression>();
+                Check(game.LevelIndex == n && portrait && portrait.BoundController == game,
                     $"Night {n + 1}: live portrait bound to this controller");
-                Check(image.Mood == PortraitMood.Neutral && image.eyesLayer.enabled,
+                Check(portrait.Mood == PortraitMood.Neutral && portrait.eyesLayer.enabled,
                     "Neutral open portrait at start");
                 // These bounds match the default blink interval fields; changing those defaults
                 // breaks this check.
-                Check(image.ScheduledBlinkInterval >= 6 && image.ScheduledBlinkInterval <= 10,
+                Check(portrait.ScheduledBlinkInterval >= 6 && portrait.ScheduledBlinkInterval <= 10,
                     "Random initial blink within 6–10 seconds");
 
                 if (n == 0)
@@ -91,27 +91,27 @@ namespace Solnorel.PerspectiveLevels.ArtistUI
                                                          PortraitMood.Sad,
                                                          PortraitMood.Pucker })
                     {
-                        image.ShowExpression(mood);
+                        portrait.ShowExpression(mood);
                         yield return null;
-                        Check(!image.IsBlinking && image.eyesLayer.enabled,
+                        Check(!portrait.IsBlinking && portrait.eyesLayer.enabled,
                             "Open eyes visible for " + mood);
                         Capture(hud, "Portrait_" + mood + "_Open");
                     }
 
-                    image.ResetPortrait();
+                    portrait.ResetPortrait();
                     float began = Time.time;
-                    image.ShowExpression(PortraitMood.Smile);
+                    portrait.ShowExpression(PortraitMood.Smile);
                     // 4.8 s is just under the five-second expression time, and the next 0.3 s
                     // crosses it.
                     yield return new WaitForSeconds(4.8f);
-                    Check(image.Mood == PortraitMood.Smile,
+                    Check(portrait.Mood == PortraitMood.Smile,
                         "Expression persists for nearly five seconds");
                     yield return new WaitForSeconds(0.3f);
-                    Check(image.Mood == PortraitMood.Neutral,
+                    Check(portrait.Mood == PortraitMood.Neutral,
                         "Expression returns to neutral after five seconds");
 
                     float deadline = Time.realtimeSinceStartup + 11f;
-                    while (!image.IsBlinking)
+                    while (!portrait.IsBlinking)
                     {
                         if (Time.realtimeSinceStartup > deadline) throw new Exception("Blink timeout");
                         yield return null;
@@ -120,47 +120,46 @@ namespace Solnorel.PerspectiveLevels.ArtistUI
                     // The window is 6–10 s plus frame slack, measured from before the smile so the
                     // reset schedule is what's timed.
                     Check(started - began >= 5.95f && started - began <= 10.15f &&
-                          !image.eyesLayer.enabled,
+                          !portrait.eyesLayer.enabled,
                         "Automatic blink starts in random interval and hides pupils");
                     PortraitMood[] moods = { PortraitMood.Neutral, PortraitMood.Smile,
                                              PortraitMood.Sad, PortraitMood.Pucker };
-                    Sprite[] closed = { image.neutralClosed, image.smileClosed,
-                                        image.sadClosed, image.puckerClosed };
+                    Sprite[] closed = { portrait.neutralClosed, portrait.smileClosed,
+                                        portrait.sadClosed, portrait.puckerClosed };
                     for (int i = 0; i < moods.Length; i++)
                     {
                         // Switching mood mid-blink must pick that mood's closed sprite while
                         // pupils stay hidden.
-                        image.ShowExpression(moods[i]);
-                        Check(image.expressionLayer.sprite == closed[i] && !image.eyesLayer.enabled,
+                        portrait.ShowExpression(moods[i]);
+                        Check(portrait.expressionLayer.sprite == closed[i] && !portrait.eyesLayer.enabled,
                             "Correct closed pair for " + moods[i]);
                         Capture(hud, "Portrait_" + moods[i] + "_Closed");
                     }
-                    image.ShowExpression(PortraitMood.Smile);
-                    while (image.IsBlinking) yield return null;
+                    portrait.ShowExpression(PortraitMood.Smile);
+                    while (portrait.IsBlinking) yield return null;
                     Check(Time.time - started >= 0.79f && Time.time - started < 1.15f,
                         "Blink lasts approximately 0.8 seconds");
-                    Check(image.eyesLayer.enabled && image.expressionLayer.sprite == image.smileOpen,
+                    Check(portrait.eyesLayer.enabled && portrait.expressionLayer.sprite == portrait.smileOpen,
                         "Blink restores current expression, not a stale previous face");
                     // 0.8 s blink plus 4.35 s passes the five seconds since the smile was shown at
                     // blink time.
                     yield return new WaitForSeconds(4.35f);
-                    Check(image.Mood == PortraitMood.Neutral,
+                    Check(portrait.Mood == PortraitMood.Neutral,
                         "Expression during blink also expires after five seconds");
 
-                    image.ShowLoss();
+                    portrait.ShowLoss();
                     hud.TogglePause();
                     // Realtime wait because timeScale is zero; scaled timers must not advance.
                     yield return new WaitForSecondsRealtime(0.4f);
-                    Check(image.Mood == PortraitMood.Sad && Time.timeScale == 0f,
+                    Check(portrait.Mood == PortraitMood.Sad && Time.timeScale == 0f,
                         "Pause freezes expression clock");
                     hud.Resume();
-                    while (hud.MenuTransitioning) yield return null;
                     while (hud.MenuTransitioning) yield return null;
                     hud.Restart();
                     while (hud.MenuTransitioning) yield return null;
                     yield return null;
-                    Check(image.Mood == PortraitMood.Neutral && !image.IsBlinking &&
-                          image.eyesLayer.enabled,
+                    Check(portrait.Mood == PortraitMood.Neutral && !portrait.IsBlinking &&
+                          portrait.eyesLayer.enabled,
                         "Restart resets expression and blinking");
 
                     // A neighbour that is neither puddle, lamp nor vent, so the move only spends
@@ -171,7 +170,7 @@ namespace Solnorel.PerspectiveLevels.ArtistUI
                     game.MoveTo(ordinary);
                     yield return null;
                     while (!Idle(game)) yield return null;
-                    Check(image.Mood == PortraitMood.Neutral,
+                    Check(portrait.Mood == PortraitMood.Neutral,
                         "Normal fire expenditure does not trigger sadness");
 
                     while (hud.MenuTransitioning) yield return null;
@@ -183,7 +182,7 @@ namespace Solnorel.PerspectiveLevels.ArtistUI
                     Action<StepInfo> splashObserver = (StepInfo step) =>
                     {
                         if ((step.events & StepEvents.Puddle) != 0)
-                            sadOnSplash = image.Mood == PortraitMood.Sad;
+                            sadOnSplash = portrait.Mood == PortraitMood.Sad;
                     };
                     game.Stepped += splashObserver;
                     int splash = Enumerable.Range(0, game.Map.NodeCount)
@@ -205,7 +204,7 @@ namespace Solnorel.PerspectiveLevels.ArtistUI
                     game.MoveTo(ordinary);
                     yield return null;
                     while (!Idle(game)) yield return null;
-                    Check(game.Status == GameStatus.Lost && image.Mood == PortraitMood.Sad,
+                    Check(game.Status == GameStatus.Lost && portrait.Mood == PortraitMood.Sad,
                         "Actual defeat event triggers sadness");
                     while (hud.MenuTransitioning) yield return null;
                     hud.Restart();
@@ -222,8 +221,8 @@ namespace Solnorel.PerspectiveLevels.ArtistUI
                         StepEvents.Vent)) != 0)
                     {
                         rewardCount++;
-                        allRewardsCorrect &= image.Mood == PortraitMood.Smile ||
-                            image.Mood == PortraitMood.Pucker;
+                        allRewardsCorrect &= portrait.Mood == PortraitMood.Smile ||
+                            portrait.Mood == PortraitMood.Pucker;
                     }
                 };
                 game.Stepped += rewardObserver;
@@ -244,7 +243,7 @@ namespace Solnorel.PerspectiveLevels.ArtistUI
                 // At least one reward per lamp is expected; gains elsewhere may add more.
                 Check(allRewardsCorrect && rewardCount >= game.Map.LampCount,
                     $"Night {n + 1}: lamps/rewards trigger smile or puckered lips");
-                Check(game.Status == GameStatus.Won && image.Mood == PortraitMood.Smile,
+                Check(game.Status == GameStatus.Won && portrait.Mood == PortraitMood.Smile,
                     $"Night {n + 1}: victory triggers smile");
                 hud.Refresh();
                 Capture(hud, $"Night{n + 1:00}_Victory");
@@ -253,7 +252,7 @@ namespace Solnorel.PerspectiveLevels.ArtistUI
                     // Only the first night waits, keeping the run short while still timing the
                     // victory smile.
                     yield return new WaitForSeconds(5.1f);
-                    Check(image.Mood == PortraitMood.Neutral,
+                    Check(portrait.Mood == PortraitMood.Neutral,
                         "Victory smile returns to neutral after five seconds");
                 }
                 if (n < 2)
